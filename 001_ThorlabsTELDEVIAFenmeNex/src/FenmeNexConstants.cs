@@ -1,0 +1,149 @@
+namespace Thorlabs.TELDEVIA.FenmeNex
+{
+    /// <summary>
+    /// Selector passed as addressSelect to GetCameraAddressStr; the MAX member only counts the
+    /// entries before it.
+    /// </summary>
+    public enum TELDEVIA_ADDRESS_SELECT
+    {
+        TELDEVIA_ADDRESS_SELECT_IP,
+        TELDEVIA_ADDRESS_SELECT_MAC,
+        TELDEVIA_ADDRESS_SELECT_ADAPTER_ID,
+        TELDEVIA_ADDRESS_SELECT_USB_PORT_TYPE,
+        TELDEVIA_ADDRESS_SELECT_MAX
+    }
+    /// <summary>
+    /// Event IDs sent by the SDK1 connect callback; the values must match what the driver sends.
+    /// </summary>
+    public enum TELDEVIA_CAMERA_CONNECTION_EVENTS
+    {
+        CONNECT = 1,
+        DISCONNECT = 2
+    }
+    /// <summary>
+    /// Sequential from 0; the last member counts the events and is not an event itself.
+    /// </summary>
+    public enum TELDEVIA_CAMERA_CONTROL_EVENT_ID
+    {
+        TELDEVIA_CAMERA_CONTROL_EXPOSURE_START = 0,
+        TELDEVIA_CAMERA_CONTROL_EXPOSURE_COMPLETE,
+        TELDEVIA_CAMERA_CONTROL_SEQUENCE_START,
+        TELDEVIA_CAMERA_CONTROL_SEQUENCE_COMPLETE,
+        TELDEVIA_CAMERA_CONTROL_READOUT_START,
+        TELDEVIA_CAMERA_CONTROL_READOUT_COMPLETE,
+        TELDEVIA_CAMERA_CONTROL_DISCONNECT,
+        TELDEVIA_CAMERA_CONTROL_RECONNECT,
+        TELDEVIA_MAX_CAMERA_CONTROL_EVENT_ID
+    }
+    /// <summary>
+    /// Values are fixed numbers in the driver protocol; MAX_OP_MODES equals the number of modes.
+    /// </summary>
+    public enum TELDEVIA_OP_MODE
+    {
+        TELDEVIA_OP_MODE_NORMAL = 0,
+        TELDEVIA_OP_MODE_PDX = 1,
+        TELDEVIA_OP_MODE_TOE = 2,
+        TELDEVIA_OP_MODE_RESERVED_1 = 3,
+        TELDEVIA_MAX_OP_MODES = 4
+    }
+    /// <summary>
+    /// IDs must match the driver's numbering. Some pairs share a value on purpose: CDS_GAIN_INDEX
+    /// and CDS_GAIN are both 19, TURBO_MODE and TURBO_CODE_MODE both 32.
+    /// </summary>
+    public enum TELDEVIA_PARAM_ID
+    {
+        TELDEVIA_PARAM_CMD_ID_ATTR_ID = 0,
+        TELDEVIA_PARAM_ATTR = 1,
+        TELDEVIA_PARAM_PROTOCOL = 2,
+        TELDEVIA_PARAM_FW_VER = 3,
+        TELDEVIA_PARAM_HW_VER = 4,
+        TELDEVIA_PARAM_HW_MODEL = 5,
+        TELDEVIA_PARAM_HW_SER_NUM = 6,
+        TELDEVIA_PARAM_CAMSTATE = 7,
+        TELDEVIA_PARAM_CAM_EXPOSURE_STATE = 8,
+        TELDEVIA_PARAM_CAM_TRIGGER_STATE = 9,
+        TELDEVIA_PARAM_EXPOSURE_UNIT = 10,
+        TELDEVIA_PARAM_EXPOSURE_TIME = 11,
+        TELDEVIA_PARAM_ACTUAL_EXPOSURE_TIME = 12,
+        TELDEVIA_PARAM_HSIZE = 13,
+        TELDEVIA_PARAM_VSIZE = 14,
+        TELDEVIA_PARAM_ROI_BIN = 15,
+        TELDEVIA_PARAM_FRAME_COUNT = 16,
+        TELDEVIA_PARAM_CURRENT_FRAME = 17,
+        TELDEVIA_PARAM_OP_MODE = 18,
+        TELDEVIA_PARAM_CDS_GAIN_INDEX = 19,
+        TELDEVIA_PARAM_CDS_GAIN = 19,
+        TELDEVIA_PARAM_VGA_GAIN = 20,
+        TELDEVIA_PARAM_GAIN = 21,
+        TELDEVIA_PARAM_OPTICAL_BLACK_LEVEL = 22,
+        TELDEVIA_PARAM_PIXEL_OFFSET = 23,
+        TELDEVIA_PARAM_READOUT_SPEED_INDEX = 24,
+        TELDEVIA_PARAM_READOUT_SPEED = 25,
+        TELDEVIA_PARAM_FRAME_TIME = 26,
+        TELDEVIA_PARAM_FRAME_RATE = 27,
+        TELDEVIA_PARAM_COOLING_MODE = 28,
+        TELDEVIA_PARAM_COOLING_SETPOINT = 29,
+        TELDEVIA_PARAM_TEMPERATURE = 30,
+        TELDEVIA_PARAM_QX_OPTION_MODE = 31,
+        TELDEVIA_PARAM_TURBO_MODE = 32,
+        TELDEVIA_PARAM_TURBO_CODE_MODE = 32,
+        TELDEVIA_PARAM_XORIGIN = 33,
+        TELDEVIA_PARAM_YORIGIN = 34,
+        TELDEVIA_PARAM_XPIXELS = 35,
+        TELDEVIA_PARAM_YPIXELS = 36,
+        TELDEVIA_PARAM_XBIN = 37,
+        TELDEVIA_PARAM_YBIN = 38,
+        TELDEVIA_PARAM_IMAGE_ACQUISTION_MODE = 39,
+        TELDEVIA_PARAM_NAMED_VALUE = 40,
+        TELDEVIA_PARAM_TAPS_INDEX = 41,
+        TELDEVIA_PARAM_TAPS_VALUE = 42,
+        TELDEVIA_PARAM_RESERVED_1 = 43,
+        TELDEVIA_PARAM_RESERVED_2 = 44,
+        TELDEVIA_PARAM_RESERVED_3 = 45,
+        TELDEVIA_PARAM_RESERVED_4 = 46,
+        TELDEVIA_PARAM_GLOBAL_CAMERA_NAME = 47,
+        TELDEVIA_PARAM_CDS_GAIN_VALUE = 48,
+        TELDEVIA_PARAM_PIXEL_SIZE = 49,
+        TELDEVIA_PARAM_BITS_PER_PIXEL = 50,
+        TELDEVIA_PARAM_BYTES_PER_PIXEL = 51,
+        TELDEVIA_PARAM_READOUT_TIME = 52,
+        TELDEVIA_PARAM_HW_TRIGGER_ACTIVE = 53,
+        TELDEVIA_PARAM_HW_TRIG_SOURCE = 54,
+        TELDEVIA_PARAM_HW_TRIG_POLARITY = 55,
+        TELDEVIA_PARAM_TAP_BALANCE_ENABLE = 56,
+        TELDEVIA_PARAM_DROPPED_FRAMES = 57,
+        TELDEVIA_PARAM_EXPOSURE_TIME_US = 58,
+        TELDEVIA_PARAM_RESERVED_5 = 59,
+        TELDEVIA_PARAM_RESERVED_6 = 60,
+        TELDEVIA_PARAM_RESERVED_7 = 61,
+        TELDEVIA_PARAM_UPDATE_PARAMETERS = 62,
+        TELDEVIA_PARAM_FEATURE_LIST = 63,
+        TELDEVIA_PARAM_FEATURE_VALID = 64,
+        TELDEVIA_PARAM_NUM_IMAGE_BUFFERS = 65,
+        TELDEVIA_PARAM_COLOR_FILTER_TYPE = 66,
+        TELDEVIA_PARAM_COLOR_FILTER_PHASE = 67,
+        TELDEVIA_PARAM_COLOR_IR_FILTER_TYPE = 68,
+        TELDEVIA_PARAM_COLOR_CAMERA_CORRECTION_MATRIX = 69,
+        TELDEVIA_PARAM_CCM_OUTPUT_COLOR_SPACE = 70,
+        TELDEVIA_PARAM_DEFAULT_WHITE_BALANCE_MATRIX = 71,
+        TELDEVIA_PARAM_USB_ENABLE_LED = 72,
+        /// <summary>
+        /// Count of parameter IDs, not a parameter; new IDs go before it and it moves up.
+        /// </summary>
+        TELDEVIA_MAX_PARAMS = 73
+    }
+    /// <summary>
+    /// These IDs have the top bit set (2147483649u is 0x80000001), which keeps them apart from the
+    /// public IDs; unchecked casts put them in the signed int range as negative values.
+    /// </summary>
+    public enum TELDEVIA_PRIVATE_PARAM_ID
+    {
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_1TAP_20MHZ = unchecked((int)2147483649u),
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_2TAP_20MHZ = unchecked((int)2147483650u),
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_4TAP_20MHZ = unchecked((int)2147483651u),
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_1TAP_40MHZ = unchecked((int)2147483652u),
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_2TAP_40MHZ = unchecked((int)2147483653u),
+        TELDEVIA_PRIVATE_PARAM_DATA_RATE_MAX_4TAP_40MHZ = unchecked((int)2147483654u)
+    }
+
+}

@@ -1,0 +1,12 @@
+namespace Thorlabs.TELDEVIA.FenmeNexInterfaces
+{
+    /// <summary>
+    /// Determines how raw pixel data must be interpreted downstream.
+    /// </summary>
+    public enum CameraSensorType
+    {
+        Monochrome,
+        Bayer,
+        MonochromePolarized,
+    }
+}
