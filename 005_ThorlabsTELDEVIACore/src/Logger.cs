@@ -60,7 +60,7 @@ namespace Thorlabs.TELDEVIA.Core
             }
             catch (Exception ex)
             {
-                ConstructorCleaner.CleanConstructor(this, ex);
+                Cleaner.CleanConstructor(this, ex);
             }
         }
 
