@@ -157,7 +157,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The original message is kept in the text. The wrapped exception is passed on
                 // together with this half-built instance.
-                ConstructorCleaner.CleanConstructor(this, new InvalidOperationException("Error opening the camera with serial number " + serialNumber + ". Please check the camera connection and the location of the camera-SDK DLLs.\n\n" + e.Message));
+                Cleaner.CleanConstructor(this, new InvalidOperationException("Error opening the camera with serial number " + serialNumber + ". Please check the camera connection and the location of the camera-SDK DLLs.\n\n" + e.Message));
             }
         }
         #endregion
@@ -236,7 +236,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_XBIN, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XBIN, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -247,7 +247,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_YBIN, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YBIN, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -281,13 +281,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_BLACK_LEVEL);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_OPTICAL_BLACK_LEVEL);
             }
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_BLACK_LEVEL, value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_OPTICAL_BLACK_LEVEL, value);
                     // The sleep happens only when armed, software-triggered and unlimited. It is
                     // skipped otherwise, so a change made while disarmed returns at once.
                     this.SleepIfNeeded(this.FrameTime_us); // Required by the FenmeNex API. The camera seems to make the change during TELDEVIA_IMAGE_NOTIFICATION + FrameTime_us.
@@ -303,7 +303,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_BLACK_LEVEL, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_OPTICAL_BLACK_LEVEL, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -324,7 +324,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 lock (this.lockableSharedData)
                 {
-                    return this.lockableSharedData.TeldeviaCameraDotNet.IsColorCamera() ? FenmeNexInterfaces.CameraSensorType.BayerPattern : FenmeNexInterfaces.CameraSensorType.Monochrome;
+                    return this.lockableSharedData.TeldeviaCameraDotNet.IsColorCamera() ? FenmeNexInterfaces.CameraSensorType.Bayer : FenmeNexInterfaces.CameraSensorType.Monochrome;
                 }
             }
         }
@@ -363,6 +363,22 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             }
         }
 
+        public override bool IsFrameRateControlEnabled
+        {
+            get => throw new NotSupportedException("Frame rate control not supported.");
+            set => throw new NotSupportedException("Frame rate control not supported.");
+        }
+
+        public override double FrameRateControlValue_fps
+        {
+            get => throw new NotSupportedException("Frame rate control not supported.");
+            set => throw new NotSupportedException("Frame rate control not supported.");
+        }
+
+        public override Range<double> FrameRateControlValueRange_fps => throw new NotSupportedException("Frame rate control not supported.");
+
+        public override double ConvertGainToDecibels(int index) => throw new NotSupportedException("Gain in decibels not supported.");
+
         public override bool IsXyz
         {
             get
@@ -391,7 +407,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The factor applies to reads only, and this property has no setter. For example,
                 // a raw value of 20.0 is returned as 22.0.
-                float ret = 1.10f * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_6); // A correction factor of 1.10 has been added.
+                float ret = 1.10f * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_6); // A correction factor of 1.10 has been added.
                 if (this.IsVerboseDiagnosticsMessagingEnabled)
                 {
                     this.ReportMessage(string.Format("Read {0}={1} while in {2} {3} while {4}={5}.", "_ReservedParameter6", ret, "OpMode", this.OpMode, "DataRate", this.DataRate));
@@ -424,7 +440,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                float ret = 1.10f * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_5); // A correction factor of 1.10 has been added.
+                float ret = 1.10f * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_5); // A correction factor of 1.10 has been added.
                 if (this.IsVerboseDiagnosticsMessagingEnabled)
                 {
                     this.ReportMessage(string.Format("Read {0}={1} while in {2} {3} while {4}={5}.", "_ReservedParameter5", ret, "OpMode", this.OpMode, "DataRate", this.DataRate));
@@ -443,7 +459,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 lock (this.lockableSharedData)
                 {
-                    return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_NUMBER_DROPPED_FRAMES);
+                    return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_DROPPED_FRAMES);
                 }
             }
         }
@@ -466,7 +482,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_EXPOSURE_TIME_US);
             }
 
             set
@@ -482,7 +498,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     uint maxNumberOfTries = this.numberExposureAttempts;
                     for (int n = 0; n < maxNumberOfTries; n++)
                     {
-                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US, value);
+                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_EXPOSURE_TIME_US, value);
                         this.SleepIfNeeded(frameTime_us); // Required by the FenmeNex API. OR ELSE the exposure time is not set, the request is dropped and the rest of the system hangs waiting for the next exposure time to complete.
 
                         // The read-back may differ from the request by up to 100 us and still
@@ -513,7 +529,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_EXPOSURE_TIME, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_EXPOSURE_TIME, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -525,14 +541,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FEATURE_LIST);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FEATURE_LIST);
             }
 
             set
             {
                 // Written without the shared lock taken here, without a parameter update and
                 // without a sleep. The helper takes the lock itself.
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FEATURE_LIST, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FEATURE_LIST, value);
                 this.RaisePropertyChanged(() => this.FeatureList);
             }
         }
@@ -544,12 +560,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FEATURE_VALID_FLAGS);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FEATURE_VALID);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FEATURE_VALID_FLAGS, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FEATURE_VALID, value);
                 this.RaisePropertyChanged(() => this.FeatureValidFlags);
             }
         }
@@ -560,7 +576,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 lock (this.lockableSharedData)
                 {
-                    return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FRAMES_PER_SECOND);
+                    return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FRAME_RATE);
                 }
             }
         }
@@ -570,7 +586,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 // The SDK reports seconds. For example, 0.05 s becomes 50000 us.
-                return 1000 * 1000 * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FRAME_TIME); // *1000*1000 to make it us.
+                return 1000 * 1000 * this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FRAME_TIME); // *1000*1000 to make it us.
             }
         }
 
@@ -582,12 +598,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FRAMES_PER_TRIGGER_ZERO_FOR_UNLIMITED);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FRAME_COUNT);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FRAMES_PER_TRIGGER_ZERO_FOR_UNLIMITED, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FRAME_COUNT, value);
                 this.RaisePropertyChanged(() => this.FramesPerTrigger_zeroForUnlimited);
             }
         }
@@ -602,7 +618,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FRAMES_PER_TRIGGER_ZERO_FOR_UNLIMITED, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FRAME_COUNT, out minVal, out maxVal);
 
                 // Check whether max uint is used in the FenmeNex as flag for unlimited.
                 if (maxVal == uint.MaxValue)
@@ -622,14 +638,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_GAIN);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_GAIN);
             }
 
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_GAIN, value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_GAIN, value);
                     this.SleepIfNeeded(this.FrameTime_us); // Required by the FenmeNex API. The camera seems to make the change during TELDEVIA_IMAGE_NOTIFICATION + FrameTime_us.
                 }
 
@@ -643,7 +659,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_GAIN, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_GAIN, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -674,7 +690,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_SENSOR_ROI_MAX_Y);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_VSIZE);
             }
         }
 
@@ -686,7 +702,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 // Only exactly 1 counts as enabled. Any other code reads as false.
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_COOLING_ENABLED) == 1 ? true : false;
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_COOLING_MODE) == 1 ? true : false;
             }
 
             set
@@ -695,7 +711,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 Verify.IsTrue(!value || this.IsCoolingSupported, "The connected camera does not support active cooling. Check IsCoolingSupported.");
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_COOLING_ENABLED, value ? 1 : 0u);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_COOLING_MODE, value ? 1 : 0u);
                 }
 
                 this.RaisePropertyChanged(() => this.IsCoolingEnabled);
@@ -713,7 +729,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 uint cmdFlag;
                 // The second value from GetParamInfo acts here as a support flag, where any
                 // nonzero value means supported. The first value is discarded.
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_COOLING_ENABLED, out cmdFlag, out hasCooling);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_COOLING_MODE, out cmdFlag, out hasCooling);
                 return hasCooling == 0 ? false : true;
             }
         }
@@ -734,12 +750,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 // Only exactly 1 counts as active. Disarm reads this to choose how to stop.
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_ENABLE_EXT_TRIG) == 1 ? true : false;
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIGGER_ACTIVE) == 1 ? true : false;
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_ENABLE_EXT_TRIG, value ? 1 : 0u);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIGGER_ACTIVE, value ? 1 : 0u);
                 this.RaisePropertyChanged(() => this.IsHardwareTriggerActive);
             }
         }
@@ -757,7 +773,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_NIR_BOOST_ENABLED) == 1 ? true : false;
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED) == 1 ? true : false;
             }
 
             set
@@ -768,7 +784,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 {
                     lock (this.lockableSharedData)
                     {
-                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_NIR_BOOST_ENABLED, value ? 1 : 0u);
+                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED, value ? 1 : 0u);
                         this.SleepIfNeeded(this.FrameTime_us); // Required by the FenmeNex API. The camera seems to change the NIR setting within FrameTime_us + TELDEVIA_IMAGE_NOTIFICATION.
                     }
 
@@ -784,7 +800,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_TAP_BALANCE_ENABLED) == 1 ? true : false;
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAP_BALANCE_ENABLE) == 1 ? true : false;
             }
 
             set
@@ -794,7 +810,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 {
                     lock (this.lockableSharedData)
                     {
-                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_TAP_BALANCE_ENABLED, value ? 1 : 0u);
+                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAP_BALANCE_ENABLE, value ? 1 : 0u);
                     }
 
                     this.RaisePropertyChanged(() => this.IsTapBalanceEnabled);
@@ -812,7 +828,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 lock (this.lockableSharedData)
                 {
                     // Tap balance is treated as available exactly when two taps are supported.
-                    return this.GetIsTapsSupported(FenmeNexInterfaces.Taps.Two);
+                    return this.GetIsTapsSupported(FenmeNexInterfaces.Taps.DualTap);
                 }
             }
         }
@@ -823,12 +839,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The raw camera code is cast straight to the enum, so the two must use the same
                 // numbering.
-                return (FenmeNexInterfaces.TriggerPolarity)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_EXT_TRIG_POL);
+                return (FenmeNexInterfaces.TriggerPolarity)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIG_POLARITY);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_EXT_TRIG_POL, (uint)value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIG_POLARITY, (uint)value);
                 this.RaisePropertyChanged(() => this.TriggerPolarity);
             }
         }
@@ -837,7 +853,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_LED) == 1u ? true : false;
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_USB_ENABLE_LED) == 1u ? true : false;
             }
             set
             {
@@ -846,7 +862,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 {
                     lock (this.lockableSharedData)
                     {
-                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_LED, value ? 1 : 0u);
+                        this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_USB_ENABLE_LED, value ? 1 : 0u);
                     }
 
                     this.RaisePropertyChanged(() => this.IsLEDOn);
@@ -865,7 +881,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // Only an exact USB2 interface value counts. Every other interface reports no LED,
                 // and switching the LED on then fails its check.
-                return this.CommunicationInterface == FenmeNexInterfaces.CommunicationInterface.USB2;
+                return this.CommunicationInterface == FenmeNexInterfaces.CommunicationInterface.USB;
             }
         }
 
@@ -944,7 +960,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_MODEL_NAME);
+                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_MODEL);
             }
         }
 
@@ -986,7 +1002,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint isSupported;
                 uint cmdFlag;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IS_NIR_BOOST_ENABLED, out cmdFlag, out isSupported);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED, out cmdFlag, out isSupported);
                 return isSupported == 0 ? false : true;
             }
         }
@@ -1000,14 +1016,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The SDK's count of poll buffers. The float reader notes that an invalid count
                 // can make parameter reads fail.
-                return this._GetParameter_int((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_POLL_BUFFER_COUNT);
+                return this._GetParameter_int((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_NUM_IMAGE_BUFFERS);
             }
 
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_int((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_POLL_BUFFER_COUNT, value);
+                    this._SetParameter_int((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_NUM_IMAGE_BUFFERS, value);
                     this.UpdateParameters();
                 }
 
@@ -1021,13 +1037,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The raw camera code is cast straight to TELDEVIA_OP_MODE. Any value not handled
                 // in OperationMode makes that getter throw.
-                return (TELDEVIA_OP_MODE)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_OPERATION_MODE);
+                return (TELDEVIA_OP_MODE)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_OP_MODE);
             }
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_OPERATION_MODE, (uint)value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_OP_MODE, (uint)value);
                     this.UpdateParameters();
                 }
 
@@ -1039,13 +1055,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return (FenmeNexInterfaces.DataRate)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_BIT_RATE);
+                return (FenmeNexInterfaces.DataRate)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_READOUT_SPEED_INDEX);
             }
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_BIT_RATE, (uint)value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_READOUT_SPEED_INDEX, (uint)value);
 
                     // Rate changes take effect only after a parameter update. Without it the
                     // camera keeps the old rate.
@@ -1064,12 +1080,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_1);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_1);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_1, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_1, value);
                 this.RaisePropertyChanged(() => this._ReservedParameter1);
             }
         }
@@ -1081,12 +1097,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_2);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_2);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_2, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_2, value);
                 this.RaisePropertyChanged(() => this._ReservedParameter2);
             }
         }
@@ -1098,12 +1114,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_3);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_3);
             }
 
             set
             {
-                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_RESERVED_3, value);
+                this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_RESERVED_3, value);
                 this.RaisePropertyChanged(() => this._ReservedParameter3);
             }
         }
@@ -1140,7 +1156,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
                     // The array must have exactly the six-entry layout above. The update that
                     // follows applies the region and binning together.
-                    this._SetParameter_uintArray((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_ROI_AND_BIN, roiValues);
+                    this._SetParameter_uintArray((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ROI_BIN, roiValues);
                     this.UpdateParameters(); // Make the change go into play.
                 }
 
@@ -1154,7 +1170,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_UL_X, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XORIGIN, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -1165,7 +1181,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 uint minVal;
                 uint maxVal;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_UL_Y, out minVal, out maxVal);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YORIGIN, out minVal, out maxVal);
                 return new Range<uint>(minVal, maxVal);
             }
         }
@@ -1174,7 +1190,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_SENSOR_PIXEL_WIDTH);
+                return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_PIXEL_SIZE);
             }
         }
 
@@ -1182,7 +1198,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_SENSOR_PIXEL_WIDTH);
+                return this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_PIXEL_SIZE);
             }
         }
 
@@ -1193,7 +1209,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_CAMERA_SERIAL_NUM_C);
+                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_SER_NUM);
             }
         }
 
@@ -1209,9 +1225,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 // other index throws.
                 switch (tapsIndex)
                 {
-                    case 0: return FenmeNexInterfaces.Taps.One;
-                    case 1: return FenmeNexInterfaces.Taps.Two;
-                    case 2: return FenmeNexInterfaces.Taps.Four;
+                    case 0: return FenmeNexInterfaces.Taps.SingleTap;
+                    case 1: return FenmeNexInterfaces.Taps.DualTap;
+                    case 2: return FenmeNexInterfaces.Taps.QuadTap;
                     default: throw new ArgumentException(string.Format("Unexpected taps value of '{0}'.", tapsIndex));
                 }
             }
@@ -1219,13 +1235,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 switch (value)
                 {
-                    case FenmeNexInterfaces.Taps.One:
+                    case FenmeNexInterfaces.Taps.SingleTap:
                         this.TapsIndex = 0;
                         break;
-                    case FenmeNexInterfaces.Taps.Two:
+                    case FenmeNexInterfaces.Taps.DualTap:
                         this.TapsIndex = 1;
                         break;
-                    case FenmeNexInterfaces.Taps.Four:
+                    case FenmeNexInterfaces.Taps.QuadTap:
                         this.TapsIndex = 2;
                         break;
                     default:
@@ -1245,13 +1261,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 // This is an index, not a tap count. Taps maps it to a count.
-                return (int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_READOUT_TAP_IDX); // On gen-11 camera set to value of 1.
+                return (int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAPS_INDEX); // On gen-11 camera set to value of 1.
             }
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_READOUT_TAP_IDX, (uint)value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAPS_INDEX, (uint)value);
                     this.UpdateParameters(); // Make the change go into play.
                 }
 
@@ -1267,11 +1283,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             Range<int> range = this.TapsIndexRange;
             switch (taps)
             {
-                case FenmeNexInterfaces.Taps.One:
+                case FenmeNexInterfaces.Taps.SingleTap:
                     return true;
-                case FenmeNexInterfaces.Taps.Two:
+                case FenmeNexInterfaces.Taps.DualTap:
                     return range.Maximum >= 1;
-                case FenmeNexInterfaces.Taps.Four:
+                case FenmeNexInterfaces.Taps.QuadTap:
                     return range.Maximum == 2;
                 default:
                     throw new ArgumentOutOfRangeException("taps", taps, string.Format("Unexpected taps value of '{0}'.", taps));
@@ -1286,7 +1302,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 uint min;
                 uint max;
                 // The unsigned bounds are cast to int without a range check.
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_READOUT_TAP_IDX, out min, out max); // Should be 0 or 1 on gen-11 camera.
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAPS_INDEX, out min, out max); // Should be 0 or 1 on gen-11 camera.
                 return new Range<int>((int)min, (int)max);
             }
         }
@@ -1298,13 +1314,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return (int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_READOUT_YAXIS_TAP); // On gen-11 camera set to value of 2.
+                return (int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAPS_VALUE); // On gen-11 camera set to value of 2.
             }
             set
             {
                 lock (this.lockableSharedData)
                 {
-                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_READOUT_YAXIS_TAP, (uint)value);
+                    this._SetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_TAPS_VALUE, (uint)value);
                     this.UpdateParameters(); // Make the change go into play.
                 }
 
@@ -1327,9 +1343,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 switch (opMode)
                 {
                     case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_NORMAL: return this.IsHardwareTriggerActive ? FenmeNexInterfaces.OperationMode.HardwareTriggered : FenmeNexInterfaces.OperationMode.SoftwareTriggered;
-                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_PDX: return FenmeNexInterfaces.OperationMode.BulbTriggered;
-                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_TOE: return FenmeNexInterfaces.OperationMode.DataFlowTriggered;
-                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_RESERVED_1: return FenmeNexInterfaces.OperationMode.SingleExposureBulbTriggered;
+                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_PDX: return FenmeNexInterfaces.OperationMode.Bulb;
+                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_TOE: return FenmeNexInterfaces.OperationMode.Reserved1;
+                    case TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_RESERVED_1: return FenmeNexInterfaces.OperationMode.Reserved2;
                     default: throw new ArgumentException(string.Format("Unexpected opMode={0} with isHardwareTriggerActive={1}.", opMode, isHardwareTriggerActive));
                 }
             }
@@ -1360,15 +1376,15 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         this.OpMode = TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_NORMAL;
                         this.IsHardwareTriggerActive = true;
                         break;
-                    case FenmeNexInterfaces.OperationMode.BulbTriggered:
+                    case FenmeNexInterfaces.OperationMode.Bulb:
                         this.OpMode = TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_PDX;
                         this.IsHardwareTriggerActive = true;
                         break;
-                    case FenmeNexInterfaces.OperationMode.SingleExposureBulbTriggered:
+                    case FenmeNexInterfaces.OperationMode.Reserved2:
                         this.OpMode = TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_RESERVED_1;
                         this.IsHardwareTriggerActive = true;
                         break;
-                    case FenmeNexInterfaces.OperationMode.DataFlowTriggered:
+                    case FenmeNexInterfaces.OperationMode.Reserved1:
                         this.OpMode = TELDEVIA_OP_MODE.TELDEVIA_OP_MODE_TOE;
                         this.IsHardwareTriggerActive = true;
                         break;
@@ -1386,13 +1402,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             // reports.
             switch (dataRate)
             {
-                case FenmeNexInterfaces.DataRate.FPS10:
+                case FenmeNexInterfaces.DataRate.ReadoutSpeed20MHz:
                     return true;
-                case FenmeNexInterfaces.DataRate.FPS20:
+                case FenmeNexInterfaces.DataRate.ReadoutSpeed40MHz:
                     return true;
                 case FenmeNexInterfaces.DataRate.FPS30:
                     return false;
-                case FenmeNexInterfaces.DataRate.FPS40:
+                case FenmeNexInterfaces.DataRate.FPS50:
                     return false;
                 default:
                     throw new ArgumentOutOfRangeException("dataRate", dataRate, "Unexpected data rate enumeration value.");
@@ -1407,11 +1423,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     return true;
                 case FenmeNexInterfaces.OperationMode.SoftwareTriggered:
                     return true;
-                case FenmeNexInterfaces.OperationMode.BulbTriggered:
+                case FenmeNexInterfaces.OperationMode.Bulb:
                     return true;
-                case FenmeNexInterfaces.OperationMode.SingleExposureBulbTriggered:
+                case FenmeNexInterfaces.OperationMode.Reserved2:
                     return true;
-                case FenmeNexInterfaces.OperationMode.DataFlowTriggered:
+                case FenmeNexInterfaces.OperationMode.Reserved1:
                     return true;
                 default:
                     throw new InvalidOperationException("Unexpected camera Operation Mode.");
@@ -1425,7 +1441,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_SENSOR_ROI_MAX_X);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HSIZE);
             }
         }
 
@@ -1537,21 +1553,21 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     string interfaceType = ((FenmeNexSDKInternal)this.lockableSharedData.FenmeNexSDK).GetCameraInterfaceTypeStr(this.SerialNumber); // USB, String
                     // Both strings are fetched by the serial number, which is read from the camera
                     // again on every call.
-                    string portAddress = ((FenmeNexSDKInternal)this.lockableSharedData.FenmeNexSDK).GetCameraAddressStr(this.SerialNumber, (int)TELDEVIA_CAMERA_USB_PORT_TYPE.TELDEVIA_CAMERA_USB_PORT_TYPE_USB_PORT_TYPE_MAX); // 3.0, String
+                    string portAddress = ((FenmeNexSDKInternal)this.lockableSharedData.FenmeNexSDK).GetCameraAddressStr(this.SerialNumber, (int)TELDEVIA_ADDRESS_SELECT.TELDEVIA_ADDRESS_SELECT_USB_PORT_TYPE); // 3.0, String
 
                     // Plain substring tests. USB 3.0 is tested first, and anything without "USB"
                     // or a known port string is reported as Invalid.
                     if (interfaceType.Contains("USB") && portAddress.Contains("3.0"))
                     {
-                        return FenmeNexInterfaces.CameraUSBPortType.USB3;
+                        return FenmeNexInterfaces.CameraUSBPortType.USB3_0;
                     }
                     else if (interfaceType.Contains("USB") && portAddress.Contains("2.0"))
                     {
-                        return FenmeNexInterfaces.CameraUSBPortType.USB2;
+                        return FenmeNexInterfaces.CameraUSBPortType.USB2_0;
                     }
                     else
                     {
-                        return FenmeNexInterfaces.CameraUSBPortType.Invalid;
+                        return FenmeNexInterfaces.CameraUSBPortType.Unknown;
                     }
                 }
             }
@@ -1716,7 +1732,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// </summary>
         private void CameraControlCallback__invokedOnSDKThread(int eventID, int context)
         {
-            if (eventID == (int)TELDEVIA_CAMERA_CONTROL_EVENT_ID.TELDEVIA_CAMERA_CONTROL_EVENT_ID_CAMERA_ERROR)
+            if (eventID == (int)TELDEVIA_CAMERA_CONTROL_EVENT_ID.TELDEVIA_CAMERA_CONTROL_DISCONNECT)
             {
                 this.OnCameraDisconnect(this, new EventArgs());
             }
@@ -2003,7 +2019,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 try
                 {
-                    this._SetParameter_noType((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_PARAMETER_UPDATE);
+                    this._SetParameter_noType((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_UPDATE_PARAMETERS);
                     return;
                 }
                 catch (Exception e)
@@ -2090,11 +2106,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         localImage.Get_Data_1D_PackedBGRIfColor(frameData);
 
                         // Make the ImageData object.
-                        ImageDataFormat imageDataFormat = localImage.Channels() == 1 ? ImageDataFormat.MonoRaw : ImageDataFormat.ColorRawBgr;
+                        ImageDataFormat imageDataFormat = localImage.Channels() == 1 ? ImageDataFormat.MonoChrome : ImageDataFormat.Bgr24;
                         ImageDataUShort1D imageData = new ImageDataUShort1D(
-                            frameData: frameData,
-                            width: (int)localImage.Width(),
-                            height: (int)localImage.Height(),
+                            imageData_monoOrBGR: frameData,
+                            width_pixels: (int)localImage.Width(),
+                            height_pixels: (int)localImage.Height(),
                             bitDepth: (int)this.lockableSharedData.BitDepthOrNull,
                             imageDataFormat: imageDataFormat);
 
@@ -2106,10 +2122,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
                         FenmeNexInterfaces.Frame frame = new FenmeNexInterfaces.Frame(
                             imageData: imageData,
-                            frameCount: frameCount,
-                            imageTransmissionTimeStamp: null,
-                            lastExposureReadoutStartedTimeStamp: null,
-                            lastExposureAverageFrequency: null);
+                            frameNumber: frameCount,
+                            exposureTime_us_orNull: null,
+                            gainOrNull: null,
+                            blackLevelOrNull: null);
 
                         this.imageFramesCollection.TryAdd(frame);
                         // int.MaxValue is passed along with the frame count as the indication for
@@ -2173,7 +2189,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             Array tapsValues = Enum.GetValues(typeof(FenmeNexInterfaces.Taps));
             // Walks the enum values from last to first, in the order Enum.GetValues returns them,
-            // and returns that position rather than the camera's tap index. Taps.One is always
+            // and returns that position rather than the camera's tap index. Taps.SingleTap is always
             // supported, so the loop returns whenever that value is in the enum.
             for (int n = tapsValues.Length - 1; n >= 0; n--)
             {
@@ -2193,7 +2209,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return FenmeNexInterfaces.ColorCorrectionMatrixOutputColorSpace.sRGB;
+                return FenmeNexInterfaces.ColorCorrectionMatrixOutputColorSpace.CCIR_709;
             }
         }
 
@@ -2201,7 +2217,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_FIRMWARE_VER); // read-only
+                return this._GetParameter_string((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_FW_VER); // read-only
             }
         }
 
@@ -2209,7 +2225,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_SENSOR_PIXEL_SIZE_BYTES);
+                return this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_BYTES_PER_PIXEL);
             }
         }
 
@@ -2219,23 +2235,23 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // Converts seconds to nanoseconds. For example, 0.02 s becomes 20,000,000 ns.
                 // Values of about 4.29 s and above do not fit in uint.
-                return (uint)(this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_TIMING_READOUT_TIME) * 1000000000);
+                return (uint)(this._GetParameter_float((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_READOUT_TIME) * 1000000000);
             }
         }
 
         public override void GetROIRange(out uint upper_left_x_min, out uint upper_left_x_max, out uint upper_left_y_min, out uint upper_left_y_max, out uint lower_right_x_min, out uint lower_right_x_max, out uint lower_right_y_min, out uint lower_right_y_max)
         {
             uint upper_left_x_cmd, upper_left_x_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_UL_X, out upper_left_x_cmd, out upper_left_x_max_cmd);
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XORIGIN, out upper_left_x_cmd, out upper_left_x_max_cmd);
 
             uint upper_left_y_cmd, upper_left_y_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_UL_Y, out upper_left_y_cmd, out upper_left_y_max_cmd);
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YORIGIN, out upper_left_y_cmd, out upper_left_y_max_cmd);
 
             uint lower_right_x_cmd, lower_right_x_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_LR_X, out lower_right_x_cmd, out lower_right_x_max_cmd);
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XPIXELS, out lower_right_x_cmd, out lower_right_x_max_cmd);
 
             uint lower_right_y_cmd, lower_right_y_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_IMAGE_ROI_LR_Y, out lower_right_y_cmd, out lower_right_y_max_cmd);
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YPIXELS, out lower_right_y_cmd, out lower_right_y_max_cmd);
 
             upper_left_x_min = upper_left_x_cmd;
             upper_left_x_max = upper_left_x_max_cmd - lower_right_x_cmd - 1;

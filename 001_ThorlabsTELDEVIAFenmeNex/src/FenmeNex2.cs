@@ -4,7 +4,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
     using System.Text;
     using System.Threading;
     using System.Windows.Threading;
-    using Jetbrains.Annotations;
+    using JetBrains.Annotations;
     using Thorlabs.TELDEVIA.ColorInterfaces;
     using Thorlabs.TELDEVIA.Core;
     using Thorlabs.TELDEVIA.CoreInterfaces;
@@ -76,7 +76,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             }
             catch (Exception e)
             {
-                ConstructorCleaner.CleanConstructor(
+                Cleaner.CleanConstructor(
                     this,
                     new InvalidOperationException(
                         "FenmeNex2: Error opening the camera with serial number " + serialNumber
@@ -269,7 +269,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         public override ColorCorrectionMatrixOutputColorSpace
-            CameraColorCorrectionMatrixOutputColorSpace => ColorCorrectionMatrixOutputColorSpace.Unknown;
+            CameraColorCorrectionMatrixOutputColorSpace => ColorCorrectionMatrixOutputColorSpace.CCIR_709;
 
         public override unsafe CameraSensorType CameraSensorType
         {
@@ -693,6 +693,103 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             }
         }
 
+        public override unsafe bool IsFrameRateControlEnabled
+        {
+            get
+            {
+                int ret = FenmeNexDLLImports.tl_camera_get_is_frame_rate_control_enabled(
+                    this.lockableSharedData.SDK2Camera,
+                    out int isEnabled);
+                if (ret != 0)
+                {
+                    throw new InvalidOperationException(
+                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_get_is_frame_rate_control_enabled) + " error: (Error Code " + ret
+                        + ")");
+                }
+
+                return isEnabled != 0;
+            }
+
+            set
+            {
+                int ret = FenmeNexDLLImports.tl_camera_set_is_frame_rate_control_enabled(this.lockableSharedData.SDK2Camera, value ? 1 : 0);
+                if (ret != 0)
+                {
+                    throw new InvalidOperationException(
+                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_set_is_frame_rate_control_enabled) + " error: (Error Code " + ret
+                        + ")");
+                }
+
+                this.RaisePropertyChanged(() => this.IsFrameRateControlEnabled);
+            }
+        }
+
+        public override unsafe double FrameRateControlValue_fps
+        {
+            get
+            {
+                int ret = FenmeNexDLLImports.tl_camera_get_frame_rate_control_value(
+                    this.lockableSharedData.SDK2Camera,
+                    out double frameRate_fps);
+                if (ret != 0)
+                {
+                    throw new InvalidOperationException(
+                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_get_frame_rate_control_value) + " error: (Error Code " + ret
+                        + ")");
+                }
+
+                return frameRate_fps;
+            }
+
+            set
+            {
+                int ret = FenmeNexDLLImports.tl_camera_set_frame_rate_control_value(this.lockableSharedData.SDK2Camera, value);
+                if (ret != 0)
+                {
+                    throw new InvalidOperationException(
+                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_set_frame_rate_control_value) + " error: (Error Code " + ret
+                        + ")");
+                }
+
+                this.RaisePropertyChanged(() => this.FrameRateControlValue_fps);
+            }
+        }
+
+        public override unsafe Range<double> FrameRateControlValueRange_fps
+        {
+            get
+            {
+                int ret = FenmeNexDLLImports.tl_camera_get_frame_rate_control_value_range(
+                    this.lockableSharedData.SDK2Camera,
+                    out double minimum,
+                    out double maximum);
+                if (ret != 0)
+                {
+                    throw new InvalidOperationException(
+                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_get_frame_rate_control_value_range) + " error: (Error Code " + ret
+                        + ")");
+                }
+
+                return new Range<double>(minimum, maximum);
+            }
+        }
+
+        public override unsafe double ConvertGainToDecibels(int index)
+        {
+            int ret = FenmeNexDLLImports.tl_camera_convert_gain_to_decibels(
+                this.lockableSharedData.SDK2Camera,
+                index,
+                out double gain_dB);
+                if (ret != 0)
+            {
+                throw new InvalidOperationException(
+                    nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_convert_gain_to_decibels) + " error: (Error Code " + ret
+                    + ")");
+            }
+
+            return gain_dB;
+        }
+
         public override unsafe uint HotPixelCorrectionThreshold
         {
             get
@@ -971,7 +1068,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// Whether tap balance is available is answered by the driver, even though the tap
         /// properties themselves always throw.
         /// </summary>
-        public override bool IsTapBalanceSupported => this.GetIsTapsSupported(Taps.Balance);
+        public override bool IsTapBalanceSupported => this.GetIsTapsSupported(Taps.DualTap);
 
         /// <summary>   Gets a value indicating whether the camera discards older frames if a new frame arrives before an
         ///             older frame has been returned by GetPendingImage. </summary>
@@ -1694,12 +1791,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             switch (dataRate)
             {
-                case DataRate.Preset0:
+                case DataRate.ReadoutSpeed20MHz:
                     return false;
-                case DataRate.FullSpeed:
+                case DataRate.ReadoutSpeed40MHz:
                     return false;
-                case DataRate.HighSpeed:
-                case DataRate.FrameRateControl:
+                case DataRate.FPS30:
+                case DataRate.FPS50:
                     int ret = FenmeNexDLLImports.tl_camera_get_is_data_rate_supported(
                         this.lockableSharedData.SDK2Camera,
                         dataRate,
@@ -1731,11 +1828,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     return true;
                 case OperationMode.HardwareTriggered:
                     return true;
-                case OperationMode.BulbMode:
+                case OperationMode.Bulb:
                     return true;
-                case OperationMode.Unknown:
+                case OperationMode.Reserved1:
                     return false;
-                case OperationMode.DataAcquisition:
+                case OperationMode.Reserved2:
                     return false;
                 default:
                     throw new ArgumentException(
@@ -2021,7 +2118,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         return;
                     }
 
-                    var imageDataFormat = ImageDataFormat.MonoUnsigned16Bit;
+                    var imageDataFormat = ImageDataFormat.MonoChrome;
                     var imageData = new ImageDataUShort1D(
                         arrayCopy,
                         imageWidthOrNullCopy.Value,

@@ -10,7 +10,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
     using Thorlabs.TELDEVIA.ImageDataInterfaces;
     using Thorlabs.TELDEVIA.FenmeNexInterfaces;
 
-    public abstract class FenmeNexBase : DisposableBase, IFenmeNexInternal
+    public abstract class FenmeNexBase : DisposableBase, IFenmeNexInternal, IMessageReporter
     {
         // Member variables
 
@@ -97,6 +97,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             RaiseOnDiagnosticsMessage(this, publicMessage, expertMessageOrNull);
         }
+
+        public void ReportMessage(string publicMessage, string expertMessageOrNull = null) => ReportMessage(publicMessage, expertMessageOrNull, MessageTypeHint.None);
 
         public virtual void Arm()
         {
@@ -253,6 +255,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public abstract string FirmwareVersion { get; }
         public abstract uint FramesPerTrigger_zeroForUnlimited { get; set; }
         public abstract Range<uint> FramesPerTriggerRange { get; }
+        public abstract bool IsFrameRateControlEnabled { get; set; }
+        public abstract double FrameRateControlValue_fps { get; set; }
+        public abstract Range<double> FrameRateControlValueRange_fps { get; }
         public abstract float FrameTime_us { get; }
         public abstract uint Gain { get; set; }
         public abstract Range<uint> GainRange { get; }
@@ -292,6 +297,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public abstract Range<int> TapsIndexRange { get; }
         public abstract int TapsValue { get; set; }
         public abstract TriggerPolarity TriggerPolarity { get; set; }
+        public abstract double ConvertGainToDecibels(int index);
         public abstract bool GetIsDataRateSupported(DataRate dataRate);
         public abstract bool GetIsOperationModeSupported(OperationMode operationMode);
         public abstract bool GetIsTapsSupported(Taps taps);

@@ -127,10 +127,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         TELDEVIA_PARAM_CCM_OUTPUT_COLOR_SPACE = 70,
         TELDEVIA_PARAM_DEFAULT_WHITE_BALANCE_MATRIX = 71,
         TELDEVIA_PARAM_USB_ENABLE_LED = 72,
+        TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED = 73,
         /// <summary>
         /// Count of parameter IDs, not a parameter; new IDs go before it and it moves up.
         /// </summary>
-        TELDEVIA_MAX_PARAMS = 73
+        TELDEVIA_MAX_PARAMS = 74
     }
     /// <summary>
     /// These IDs have the top bit set (2147483649u is 0x80000001), which keeps them apart from the

@@ -40,6 +40,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_convert_gain_to_decibels(void* tl_camera_handle, Int32 gain_index, out double gain_dB);
+
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
         public static unsafe extern int tl_camera_disarm(void* camera_handle);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
@@ -146,6 +150,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_get_frame_rate_control_value(void* tl_camera_handle, out double frame_rate_fps);
+
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_get_frame_rate_control_value_range(void* tl_camera_handle, out double frame_rate_fps_min, out double frame_rate_fps_max);
+
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
         public static unsafe extern int tl_camera_get_frame_time(void* tl_camera_handle, out Int32 frame_time_us);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
@@ -203,6 +215,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
         public static unsafe extern int tl_camera_get_is_eep_supported(void* tl_camera_handle, out bool isEEPSupported);
+
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_get_is_frame_rate_control_enabled(void* tl_camera_handle, out Int32 is_frame_rate_control_enabled);
 
         /// <summary>
         /// This is a ref parameter, so initialise the variable before the call. The value goes out
@@ -448,6 +464,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                                                                        tl_camera_frame_available_callback handler,
                                             void* context);
 
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_set_frame_rate_control_value(void* tl_camera_handle, double frame_rate_fps);
+
         /// <summary>
         /// Zero means an unlimited number of frames per trigger, not none.
         /// </summary>
@@ -470,6 +490,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
         public static unsafe extern int tl_camera_set_is_eep_enabled(void* tl_camera_handle, Int32 is_eep_enabled);
+
+        [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
+        [SuppressUnmanagedCodeSecurity]
+        public static unsafe extern int tl_camera_set_is_frame_rate_control_enabled(void* tl_camera_handle, Int32 is_frame_rate_control_enabled);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]

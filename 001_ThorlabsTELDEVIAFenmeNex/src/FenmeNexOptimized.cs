@@ -3,7 +3,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
     using System;
     using System.Threading;
     using System.Threading.Tasks;
-    using Jetbrains.Annotations;
+    using JetBrains.Annotations;
     using Thorlabs.TELDEVIA.Core;
     using Thorlabs.TELDEVIA.ColorInterfaces;
     using Thorlabs.TELDEVIA.CoreInterfaces;
@@ -206,7 +206,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             catch (Exception exception)
             {
                 // If construction throws, task may still be null. Dispose checks for that case.
-                ConstructorCleaner.CleanConstructor(
+                Cleaner.CleanConstructor(
                     this,
                     exception
                 );
@@ -448,6 +448,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public Boolean GetIsDataRateSupported(DataRate dataRate) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsDataRateSupported(dataRate); } }
         public Boolean GetIsOperationModeSupported(OperationMode operationMode) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsOperationModeSupported(operationMode); } }
         public Boolean GetIsTapsSupported(Taps taps) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsTapsSupported(taps); } }
+        public Boolean IsFrameRateControlEnabled { get { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.IsFrameRateControlEnabled; } } set { lock (lockableSharedData) { lockableSharedData.UnderlyingFenmeNex.IsFrameRateControlEnabled = value; } } }
+        public Double FrameRateControlValue_fps { get { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.FrameRateControlValue_fps; } } set { lock (lockableSharedData) { lockableSharedData.UnderlyingFenmeNex.FrameRateControlValue_fps = value; } } }
+        public Range<Double> FrameRateControlValueRange_fps { get { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.FrameRateControlValueRange_fps; } } }
+        public Double ConvertGainToDecibels(Int32 index) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.ConvertGainToDecibels(index); } }
         public Double GetMeasuredFrameRate() { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetMeasuredFrameRate(); } }
         public Frame GetPendingFrameOrNull() { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetPendingFrameOrNull(); } }
         public void GetROIRange(out uint upper_left_x_min, out uint upper_left_x_max, out uint upper_left_y_min, out uint upper_left_y_max, out uint lower_right_x_min, out uint lower_right_x_max, out uint lower_right_y_min, out uint lower_right_y_max) { lock (lockableSharedData) { lockableSharedData.UnderlyingFenmeNex.GetROIRange(out upper_left_x_min, out upper_left_x_max, out upper_left_y_min, out upper_left_y_max, out lower_right_x_min, out lower_right_x_max, out lower_right_y_min, out lower_right_y_max); } }

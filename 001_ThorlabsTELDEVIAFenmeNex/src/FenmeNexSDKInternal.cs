@@ -142,7 +142,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // Disposes whatever was already opened and rethrows, so a failed constructor
                 // releases the drivers.
-                ConstructorCleaner.CleanConstructor(this, ex);
+                Cleaner.CleanConstructor(this, ex);
             }
         }
 
