@@ -1267,8 +1267,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 int ret = FenmeNexDLLImports.tl_camera_get_roi(
                     this.lockableSharedData.SDK2Camera,
                     ref upperLeftX,
-                    ref lowerRightX,
                     ref upperLeftY,
+                    ref lowerRightX,
                     ref lowerRightY);
                 if (ret != 0)
                 {
