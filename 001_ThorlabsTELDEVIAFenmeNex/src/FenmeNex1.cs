@@ -1534,7 +1534,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 lock (this.lockableSharedData)
                 {
-                    return this.lockableSharedData.TeldeviaCameraDotNet.GetCameraCommunicationType();
+                    return (FenmeNexInterfaces.CommunicationInterface)this.lockableSharedData.TeldeviaCameraDotNet.GetCameraCommunicationType();
                 }
             }
         }
