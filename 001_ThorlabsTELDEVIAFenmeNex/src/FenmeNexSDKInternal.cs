@@ -151,8 +151,13 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             using (Cleaner cleaner = new Cleaner())
             {
 
-                // Cleared first so a new instance can be made even if a later cleanup step fails.
-                isFenmeNexSDKInternalOpened = false;
+                // Cleared first so a new instance can be made even if a later cleanup step fails;
+                // only by an instance that opened SDK1, so a refused second instance (or a second
+                // Dispose) leaves the flag of the open one set.
+                if (fenmeNexSDK1DotNet != null)
+                {
+                    isFenmeNexSDKInternalOpened = false;
+                }
                 cleaner.Clean(() => fenmeNexSDK1DotNet?.Dispose());
                 fenmeNexSDK1DotNet = null;
 
