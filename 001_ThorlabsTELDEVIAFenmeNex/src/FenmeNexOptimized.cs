@@ -21,7 +21,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         readonly Task task;
         volatile bool isExitRequested;
 
-        public uint numberExposureAttempts { get; set; } = 3;
+        public uint numberExposureAttempts { get { lock (lockableSharedData) { return ((IFenmeNexInternal)lockableSharedData.UnderlyingFenmeNex).numberExposureAttempts; } } set { lock (lockableSharedData) { ((IFenmeNexInternal)lockableSharedData.UnderlyingFenmeNex).numberExposureAttempts = value; } } }
 
         internal FenmeNexOptimized(  IFenmeNex underlyingFenmeNex_transferringOwnership )
         {
