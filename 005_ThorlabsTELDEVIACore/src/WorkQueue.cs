@@ -32,8 +32,8 @@ namespace Thorlabs.TELDEVIA.Core
             {
                 while (!isCompleteForAdding && workItems.Count >= maximumNumberOfWorkItems)
                 {
-                    var remaining_ms = timeout_ms == Timeout.Infinite || timeout_ms == int.MaxValue ? Timeout.Infinite : timeout_ms - (int)stopwatch.ElapsedMilliseconds;
-                    if (remaining_ms != Timeout.Infinite && remaining_ms <= 0 || !Monitor.Wait(workItems, remaining_ms))
+                    var remaining_ms = timeout_ms - (int)stopwatch.ElapsedMilliseconds;
+                    if (remaining_ms <= 0 || !Monitor.Wait(workItems, remaining_ms))
                     {
                         return false;
                     }
