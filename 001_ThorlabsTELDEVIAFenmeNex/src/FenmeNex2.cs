@@ -780,7 +780,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 this.lockableSharedData.SDK2Camera,
                 index,
                 out double gain_dB);
-                if (ret != 0)
+            if (ret != 0)
             {
                 throw new InvalidOperationException(
                     nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_convert_gain_to_decibels) + " error: (Error Code " + ret

@@ -27,19 +27,9 @@ namespace Thorlabs.TELDEVIA.Core
 
         public bool TryAdd(T item, int timeout_ms)
         {
-            var stopwatch = Stopwatch.StartNew();
             lock (workItems)
             {
-                while (!isCompleteForAdding && workItems.Count >= maximumNumberOfWorkItems)
-                {
-                    var remaining_ms = timeout_ms - (int)stopwatch.ElapsedMilliseconds;
-                    if (remaining_ms <= 0 || !Monitor.Wait(workItems, remaining_ms))
-                    {
-                        return false;
-                    }
-                }
-
-                if (isCompleteForAdding)
+                if (!WaitWhile(() => !isCompleteForAdding && workItems.Count >= maximumNumberOfWorkItems, timeout_ms) || isCompleteForAdding)
                 {
                     return false;
                 }
@@ -74,18 +64,9 @@ namespace Thorlabs.TELDEVIA.Core
 
         public bool WaitUntilQueueIsMarkedCompleteAndEmpty(int timeout_ms)
         {
-            var stopwatch = Stopwatch.StartNew();
             lock (workItems)
             {
-                while (!isCompleteForAdding || workItems.Count > 0 || isWorkItemInProgress)
-                {
-                    var remaining_ms = timeout_ms - (int)stopwatch.ElapsedMilliseconds;
-                    if (remaining_ms <= 0 || !Monitor.Wait(workItems, remaining_ms))
-                    {
-                        return false;
-                    }
-                }
-                return true;
+                return WaitWhile(() => !isCompleteForAdding || workItems.Count > 0 || isWorkItemInProgress, timeout_ms);
             }
         }
 
@@ -103,6 +84,23 @@ namespace Thorlabs.TELDEVIA.Core
             {
                 workerThread.Join();
             }
+        }
+
+        /// <summary>
+        /// Waits, with workItems locked, while the condition holds; false once timeout_ms has passed.
+        /// </summary>
+        private bool WaitWhile(Func<bool> condition, int timeout_ms)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (condition())
+            {
+                var remaining_ms = timeout_ms - (int)stopwatch.ElapsedMilliseconds;
+                if (remaining_ms <= 0 || !Monitor.Wait(workItems, remaining_ms))
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private void DoWork_runsOnWorkerThread()
