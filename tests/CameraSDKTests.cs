@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Thorlabs.TELDEVIA.Core;
 using Thorlabs.TELDEVIA.FenmeNex;
 using Thorlabs.TELDEVIA.FenmeNexInterfaces;
@@ -56,6 +57,9 @@ namespace Thorlabs.TELDEVIA.Tests
                 var events = new List<string>();
                 sdk.OnCameraConnect += (s, e) => events.Add("+" + e.SerialNumber + " " + e.USBPortType);
                 sdk.OnCameraDisconnect += (s, e) => events.Add("-" + e.SerialNumber);
+                // Before any discovery a disconnect has nothing to remove; a connect discovers.
+                SetSDK1CameraConnected(sdk, 1, false);
+                SetSDK1CameraConnected(sdk, 1, true);
                 sdk.DiscoverAvailableCameras();
                 using (var open = sdk.OpenCamera("200303", false))
                 {
@@ -67,10 +71,24 @@ namespace Thorlabs.TELDEVIA.Tests
                 Assert.Throws<InvalidOperationException>(() => sdk.OpenCamera("200303", false));
                 SetSDK1CameraConnected(sdk, 1, true);
                 Assert.Equal(0, tl_camera_stub_set_camera_connected("200303", 1));
-                Assert.Equal(new[] { "-10002", "-200303", "+10002 USB2_0", "+200303 USB2_0" }, events);
+                Assert.Equal(new[] { "-10002", "+10002 USB2_0", "-10002", "-200303", "+10002 USB2_0", "+200303 USB2_0" }, events);
                 Assert.Equal("Color CCD", sdk.GetCameraName("10002"));
                 using (var camera = sdk.OpenCamera("200303", false))
                     Assert.Equal("200303", camera.SerialNumber);
+            }
+        }
+
+        [Fact]
+        public void PlugEventsOnAnotherThread_KeepTheListWhileItIsRead()
+        {
+            using (var sdk = (FenmeNexSDKInternal)FenmeNexSDK.OpenFenmeNexSDK())
+            {
+                sdk.DiscoverAvailableCameras();
+                var plugging = Task.Run(() => { for (int i = 0; i < 20000; i++) SetSDK1CameraConnected(sdk, 1, i % 2 == 1); });
+                while (!plugging.IsCompleted)
+                    Assert.Equal("Polarization camera", sdk.GetCameraName("200303"));
+                plugging.Wait();
+                Assert.Equal("Color CCD", sdk.GetCameraName("10002"));
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Thorlabs.TELDEVIA.Core;
 using Thorlabs.TELDEVIA.FenmeNex;
 using Thorlabs.TELDEVIA.FenmeNexInterfaces;
@@ -69,8 +70,12 @@ namespace Thorlabs.TELDEVIA.Tests
             using (IFenmeNexSDK sdk = FenmeNexSDK.OpenFenmeNexSDK())
             {
                 FenmeNexOptimized camera = OpenOptimized(sdk);
+                var underlying = (FenmeNex1)camera._UnderlyingFenmeNex;
                 camera.Gain = 5000;
-                Assert.Throws<CleanupException>(() => camera.Dispose());
+                // Still pending when the worker ends, or set after it: no pass clears it any more.
+                camera.BlackLevel = 3;
+                Assert.True(Task.Run(() => Assert.Throws<CleanupException>(() => camera.Dispose())).Wait(5000));
+                Assert.True(underlying.IsDisposed);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 // The worker owns the camera from here on. Each pass holds the lock while it
                 // applies every pending request, so no setter or reader can see the camera
                 // half-updated within a pass. When the loop ends, the worker disposes the camera
-                // itself.
+                // itself; when a camera call ends it by an exception, Dispose does.
                 task = new Task(fenmeNexAsObject => {
                     var fenmeNex = ( IFenmeNex )fenmeNexAsObject;
                     while (!isExitRequested)
@@ -90,6 +90,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                                 var oldValue = lockableSharedData.RequestedDataRateOrNull.Value;
                                 lockableSharedData.RequestedDataRateOrNull = null;
                                 fenmeNex.DataRate = oldValue;
+                                // A BitDepth read that raced with the set may have cached the old
+                                // rate's depth, so it is read again from the camera.
+                                lockableSharedData.CachedBitDepthOrNull = null;
                             }
                             if ( lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.HasValue )
                             {
@@ -229,6 +232,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     // Wait blocks until the worker has finished disposing the camera.
                     isExitRequested = true;
                     cleaner.Clean(() => task.Wait());
+                    // A worker that ended by an exception never reached its own dispose of the
+                    // camera.
+                    if (task.IsFaulted)
+                    {
+                        cleaner.Clean(() => ((IDisposable)lockableSharedData.UnderlyingFenmeNex).Dispose());
+                    }
                 }
             }
         }
@@ -469,9 +478,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public void ReleaseImageData(IImageData imageData) { lock (lockableSharedData) { ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ReleaseImageData(imageData); } }
 
         /// <summary>
-        /// This spins until no request of any kind is pending. It must never be called while
-        /// holding the lock, or the worker could never clear the requests and this would loop
-        /// forever. Every caller in this class calls it before taking the lock.
+        /// This spins until no request of any kind is pending, or the worker has ended. It must
+        /// never be called while holding the lock, or the worker could never clear the requests
+        /// and this would loop forever. Every caller in this class calls it before taking the lock.
         /// </summary>
         void WaitUntilIdle()
         {
@@ -507,6 +516,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         lockableSharedData.RequestedReservedParameter3OrNull.HasValue
                     ;
                 }
+                // A worker that ended by an exception clears no more requests.
+                keepWaiting = keepWaiting && !task.IsCompleted;
                 Thread.Yield();
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Thorlabs.TELDEVIA.FenmeNexInterfaces;
 using Thorlabs.TELDEVIA.Core;
 
@@ -208,6 +209,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         ///  Discover all available cameras. This needs to be called before trying to open a camera.
         /// </summary>
         /// <returns>List of available camera serial numbers</returns>
+        /// <remarks>Driver threads add and remove identifiers while callers discover and look them
+        /// up, so every method that touches the list is synchronized on this object.</remarks>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public IList<string> DiscoverAvailableCameras()
         {
             // Each call rebuilds the list from scratch, dropping identifiers added earlier by
@@ -427,6 +431,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             OnCameraDisconnect(this, args);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void AddDiscoveredCameraIdentifier(CameraTypeEnum cameraEnumType, int index, string serialNumber)
         {
             Verify.IsNotNull(discoveredCameraIdentifiers, "discoveredCameraIdentifiers");
@@ -488,8 +493,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
 
         /// <summary>
-        /// Opens the camera just to read its name and closes it again; a failure at any step
-        /// throws.
+        /// Opens the camera just to read its name and closes it again, also when the name cannot be
+        /// read; a failure at any step throws.
         /// </summary>
         private unsafe string GetCameraNameSDK2(string serialNumber)
         {
@@ -503,6 +508,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             retVal = FenmeNexDLLImports.tl_camera_get_name(cameraHandle, buf, 1024);
             if (retVal != 0)
             {
+                FenmeNexDLLImports.tl_camera_close_camera(cameraHandle);
                 throw new InvalidOperationException(string.Format("Error querying camera name. (Error Code {0})", retVal));
             }
             retVal = FenmeNexDLLImports.tl_camera_close_camera(cameraHandle);
@@ -525,6 +531,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private FenmeNexIdentifier GetIdentifier(string serialNumber)
         {
             if (discoveredCameraIdentifiers == null)
@@ -540,10 +547,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             return dci;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RemoveDiscoveredCameraIdentifier(string serialNumber)
         {
-            // Removes every entry with this serial number, so duplicates are cleared too.
-            discoveredCameraIdentifiers.RemoveAll(dci => dci.SerialNumber == serialNumber);
+            // Removes every entry with this serial number, so duplicates are cleared too. Before
+            // the first discovery nothing is listed, so there is nothing to remove.
+            discoveredCameraIdentifiers?.RemoveAll(dci => dci.SerialNumber == serialNumber);
         }
 
         /// <summary>
