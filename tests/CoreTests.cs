@@ -108,6 +108,30 @@ namespace Thorlabs.TELDEVIA.Tests
         }
 
         [Fact]
+        public void Logger_FileHeldOpenForAMoment_WritesItsMessagesOnceItIsFree()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "teldevia_log_" + Guid.NewGuid().ToString("N") + ".csv");
+            try
+            {
+                var logger = new Logger(path);
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    logger.ReportMessage("while held", null, MessageTypeHint.None);
+                    Thread.Sleep(300);
+                }
+                logger.ReportMessage("after", null, MessageTypeHint.None);
+                logger.Dispose();
+                var text = File.ReadAllText(path);
+                Assert.Contains("while held", text);
+                Assert.Contains("after", text);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void Logger_UnwritablePath_FailsInTheConstructor()
         {
             var path = Path.Combine(Path.GetTempPath(), "teldevia_missing_" + Guid.NewGuid().ToString("N"), "log.csv");

@@ -45,13 +45,13 @@ namespace Thorlabs.TELDEVIA.Core
                 { //the class already has an exception saved in it.
 
                     //if the cleaning has errors then add that at the end.
-                    exceptionText += exceptionOrNull.Message + Environment.NewLine + Environment.NewLine
-                                     + "Cleanup:" + Environment.NewLine
-                                     + message;
+                    exceptionText = exceptionOrNull.Message + Environment.NewLine + Environment.NewLine
+                                    + "Cleanup:" + Environment.NewLine
+                                    + message;
 
-                    fullExceptionText += exceptionOrNull + Environment.NewLine + Environment.NewLine
-                                         + "Cleanup:" + Environment.NewLine
-                                         + message;
+                    fullExceptionText = exceptionOrNull + Environment.NewLine + Environment.NewLine
+                                        + "Cleanup:" + Environment.NewLine
+                                        + message;
                 }
 
                 exceptionText = exceptionText.Trim();

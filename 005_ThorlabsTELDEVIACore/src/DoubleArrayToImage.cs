@@ -65,7 +65,10 @@ namespace Thorlabs.TELDEVIA.Core
         /// </summary>
         public static BitmapSource DoubleArrayToBitmapSource(double[,] imageData, double colorLimitsLow, double colorLimitsHigh, ColorMaps cMap)
         {
-            return ConvertBitmap(DoubleArrayToBitImage(imageData, colorLimitsLow, colorLimitsHigh, cMap));
+            using (var bitmap = DoubleArrayToBitImage(imageData, colorLimitsLow, colorLimitsHigh, cMap))
+            {
+                return ConvertBitmap(bitmap);
+            }
         }
 
         #region private functions

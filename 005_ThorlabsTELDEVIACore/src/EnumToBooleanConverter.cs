@@ -30,9 +30,9 @@ namespace Thorlabs.TELDEVIA.Core
         {
             if (parameter is string enumValue1)
             {
-                // The incoming checked state is ignored; the parameter's member is always
-                // returned.
-                return Enum.Parse(targetType, enumValue1);
+                // Checking selects the parameter's member; unchecking leaves the bound value as
+                // it is.
+                return true.Equals(value) ? Enum.Parse(targetType, enumValue1) : Binding.DoNothing;
             }
 
             return DependencyProperty.UnsetValue;

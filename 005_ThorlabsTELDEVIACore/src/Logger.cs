@@ -28,9 +28,9 @@ namespace Thorlabs.TELDEVIA.Core
                 taskWriteFile = new Task(() =>
                 {
                     var sb = new StringBuilder();
-                    // After exit is requested, the loop keeps running until the queue is empty, so
-                    // messages queued before Dispose still reach the file.
-                    while (!isTaskExitRequested_volatile || blockingCollection.Count > 0)
+                    // After exit is requested, the loop keeps running until the queue is empty and
+                    // the batch is written, so messages queued before Dispose still reach the file.
+                    while (!isTaskExitRequested_volatile || blockingCollection.Count > 0 || sb.Length > 0)
                     {
                         if (blockingCollection.TryTake(out var msg))
                         {
@@ -44,8 +44,19 @@ namespace Thorlabs.TELDEVIA.Core
                         {
                             if (sb.Length > 0)
                             {
-                                File.AppendAllText(FilePathWithFileExtension, sb.ToString());
-                                sb.Clear();
+                                try
+                                {
+                                    File.AppendAllText(FilePathWithFileExtension, sb.ToString());
+                                    sb.Clear();
+                                }
+                                catch (IOException ex) when (!isTaskExitRequested_volatile)
+                                {
+                                    // The file is held open elsewhere for a moment: the text stays
+                                    // in sb and goes out on a later pass. On exit the error ends
+                                    // the task and Dispose reports it.
+                                    Trace.WriteLine("Error writing to log:\n\n" + ex);
+                                    Thread.Sleep(100);
+                                }
                             }
                             else
                             {

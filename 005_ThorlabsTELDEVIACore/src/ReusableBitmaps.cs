@@ -70,8 +70,8 @@ namespace Thorlabs.TELDEVIA.Core
         public Bitmap GetBitmap(int desiredWidth_pixels, int desiredHeight_pixels, PixelFormat desiredPixelFormat)
         {
             Bitmap? bitmap = null;
-            // Only the top bitmap is checked. On a mismatch the remaining pool is cleared and a
-            // new bitmap is allocated.
+            // Only the top bitmap is checked. On a mismatch it is disposed, the remaining pool is
+            // cleared and a new bitmap is allocated.
             if (concurrentStack.TryPop(out var bitmapInStackTopOrNull))
             {
                 if (bitmapInStackTopOrNull.Width == desiredWidth_pixels &&
@@ -82,6 +82,7 @@ namespace Thorlabs.TELDEVIA.Core
                 }
                 else
                 {
+                    bitmapInStackTopOrNull.Dispose();
                     Clear();
                 }
             }

@@ -137,14 +137,21 @@ namespace Thorlabs.TELDEVIA.Core
                 // This array will need to have a length equal to imageWidth * imageHeight * 3(RGB Channels)
                 byte[] bitmapBytes = new byte[totalBytes];
 
-                // if the image has three color channels just copy the bytes from the input
+                // if the image has three color channels copy them row by row
                 if (numberOfColorChannels == 3)
                 {
-                    // In the three-channel case the input is used as is, with no stride padding
-                    // inserted. The Marshal.Copy below reads totalBytes from it, so the input must
-                    // be at least stride*height long and already laid out row by row at that
-                    // stride.
-                    bitmapBytes = inputBytes;
+                    // The input rows are tightly packed in red, green, blue order. Each pixel is
+                    // written at its output row's stride in the blue, green, red order of GDI+.
+                    for (int row = 0; row < imageHeight; row++)
+                    {
+                        for (int col = 0; col < imageWidth; col++)
+                        {
+                            for (int channel = 0; channel < 3; channel++)
+                            {
+                                bitmapBytes[row * stride + col * 3 + channel] = inputBytes[(row * imageWidth + col) * 3 + 2 - channel];
+                            }
+                        }
+                    }
                 }
                 // otherwise create a new array with three RGB channels
                 else
@@ -1181,9 +1188,7 @@ namespace Thorlabs.TELDEVIA.Core
             }
             catch (FormatException)
             {
-                // ArgumentException takes the message first and the parameter name second, so here
-                // the method name is the message and the text is the paramName.
-                throw new ArgumentException(MethodBase.GetCurrentMethod().ToString(), "Invalid column value '" + stringSubsetValues[1] + "'");
+                throw new ArgumentException(MethodBase.GetCurrentMethod() + "ERROR: Invalid column value '" + stringSubsetValues[1] + "'", "filename");
             }
 
             try
@@ -1192,7 +1197,7 @@ namespace Thorlabs.TELDEVIA.Core
             }
             catch (FormatException)
             {
-                throw new ArgumentException(MethodBase.GetCurrentMethod().ToString(), "Invalid row value '" + stringSubsetValues[2] + "'");
+                throw new ArgumentException(MethodBase.GetCurrentMethod() + "ERROR: Invalid row value '" + stringSubsetValues[2] + "'", "filename");
             }
         }
 
@@ -1277,12 +1282,23 @@ namespace Thorlabs.TELDEVIA.Core
         /// <returns></returns>
         public static bool HasWriteAccessToFolder(string folderPath)
         {
-            var permissionSet = new PermissionSet(PermissionState.None);
-            var writePermission = new FileIOPermission(FileIOPermissionAccess.Write, folderPath);
-            permissionSet.AddPermission(writePermission);
-
-            // returns true/false since the current user has write access to the specified folder path.
-            return permissionSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet);
+            // Code access permissions are all granted under full trust, so the folder itself is
+            // asked: a file that is deleted when it is closed is created in it.
+            try
+            {
+                using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                {
+                }
+                return true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -1409,7 +1425,7 @@ namespace Thorlabs.TELDEVIA.Core
         {
             int imageHeight = imageData.GetLength(0);
             int imageWidth = imageData.GetLength(1);
-            int histogramMaxVariance = (int)(Math.Pow(2, 14));
+            int histogramMaxVariance = (int)(Math.Pow(2, 16));
             int[] imageDataHistogram = new int[histogramMaxVariance];
             int numTotalPixels = 0;
 
@@ -1418,8 +1434,8 @@ namespace Thorlabs.TELDEVIA.Core
             {
                 for (int col = 0; col < imageWidth; col++)
                 {
-                    // The cast truncates toward zero. The histogram has 2^14 bins, so values of
-                    // 16384 or more index out of range and throw.
+                    // The cast truncates toward zero. The histogram has 2^16 bins, one for each
+                    // unsigned 16-bit value.
                     imageDataHistogram[(ushort)imageData[row, col]]++;
                     numTotalPixels += 1;
                 }
