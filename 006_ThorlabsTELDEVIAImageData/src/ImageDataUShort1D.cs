@@ -281,8 +281,9 @@ namespace Thorlabs.TELDEVIA.ImageData
             int bytesPerPixel = (pixelFormat.BitsPerPixel + 7) / 8; // 2, 3 or 6
 
             BitmapSource src;
-            // Conversion to bytes happens only when going down to 8 bits from a deeper source.
-            if (targetBitDepth < BitDepth && targetBitDepth == 8)
+            // Bgr24 takes bytes, so 8-bit output is always converted, with no shift from an 8-bit
+            // source.
+            if (targetBitDepth == 8)
             {
                 int rightShift = BitDepth - targetBitDepth;
 
@@ -319,9 +320,20 @@ namespace Thorlabs.TELDEVIA.ImageData
             }
             else
             {
-                // The ushort array is passed as it is, so the stride is width * bytesPerPixel, the
-                // number of bytes per row.
-                src = BitmapSource.Create(Width_pixels, Height_pixels, 96.0, 96.0, pixelFormat, null, ImageData_monoOrBGR, Width_pixels * bytesPerPixel);
+                // Rgb48 takes red first, so the blue and red values of each BGR pixel trade places;
+                // mono data is passed as it is. The stride is width * bytesPerPixel, the number of
+                // bytes per row.
+                ushort[] pixels = ImageData_monoOrBGR;
+                if (NumberOfChannels == 3)
+                {
+                    pixels = (ushort[])ImageData_monoOrBGR.Clone();
+                    for (int i = 0; i + 2 < pixels.Length; i += 3)
+                    {
+                        pixels[i] = ImageData_monoOrBGR[i + 2];
+                        pixels[i + 2] = ImageData_monoOrBGR[i];
+                    }
+                }
+                src = BitmapSource.Create(Width_pixels, Height_pixels, 96.0, 96.0, pixelFormat, null, pixels, Width_pixels * bytesPerPixel);
             }
 
             return src;
