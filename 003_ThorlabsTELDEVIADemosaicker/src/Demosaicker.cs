@@ -46,15 +46,18 @@ namespace Thorlabs.TELDEVIA.Demosaicker
             {
                 if (this.isInitialized)
                 {
-                    int tlResult = DemosaicDllImports.tl_demosaic_module_terminate();
-                    if (tlResult != 0)
+                    cleaner.Clean(() =>
                     {
-                        throw new InvalidOperationException(string.Format("Error tl_demosaic_module_terminate. (Error Code {0})", tlResult));
-                    }
+                        int tlResult = DemosaicDllImports.tl_demosaic_module_terminate();
+                        if (tlResult != 0)
+                        {
+                            throw new InvalidOperationException(string.Format("Error tl_demosaic_module_terminate. (Error Code {0})", tlResult));
+                        }
 
-                    // The flag is cleared only after a successful terminate, so a failed terminate
-                    // leaves it set and a later Dispose calls terminate again.
-                    this.isInitialized = false;
+                        // The flag is cleared only after a successful terminate, so a failed
+                        // terminate leaves it set and a later Dispose calls terminate again.
+                        this.isInitialized = false;
+                    });
                 }
 
                 cleaner.Clean(() => base.Dispose());
