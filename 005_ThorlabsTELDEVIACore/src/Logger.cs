@@ -49,12 +49,11 @@ namespace Thorlabs.TELDEVIA.Core
                                     File.AppendAllText(FilePathWithFileExtension, sb.ToString());
                                     sb.Clear();
                                 }
-                                catch (IOException ex) when (!isTaskExitRequested_volatile)
+                                catch (IOException) when (!isTaskExitRequested_volatile)
                                 {
                                     // The file is held open elsewhere for a moment: the text stays
                                     // in sb and goes out on a later pass. On exit the error ends
                                     // the task and Dispose reports it.
-                                    Trace.WriteLine("Error writing to log:\n\n" + ex);
                                     Thread.Sleep(100);
                                 }
                             }
