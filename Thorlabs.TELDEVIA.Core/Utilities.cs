@@ -7,8 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Management;
 using System.Runtime.InteropServices;
-using System.Security;
-using System.Security.Permissions;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -19,8 +17,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Thorlabs.TELDEVIA.CoreInterfaces;
 using Color = System.Windows.Media.Color;
-using Point = System.Windows.Point;
-using BitmapImage = System.Windows.Media.Imaging.BitmapImage;
 using PixelFormat = System.Windows.Media.PixelFormat;
 
 namespace Thorlabs.TELDEVIA.Core
@@ -196,15 +192,15 @@ namespace Thorlabs.TELDEVIA.Core
         {
             // primitive code to convert to bgr8 bitmap
             var format = System.Windows.Media.PixelFormats.Bgr24;
-            // Despite the name, this is bytes per pixel. Bgr24 uses 3 bytes.
-            var bitsPerPixel = 3;
+            // Bgr24 uses 3 bytes.
+            var bytesPerPixel = 3;
 
             var dpiX = 96;
             var dpiY = 96;
 
             // This stride has no 4-byte padding. imageData must be exactly width*3 bytes per row
             // in blue, green, red order, and at least width*3*height bytes long, or Create throws.
-            var stride = bitsPerPixel * imageWidth; // bytes size of each row in the image
+            var stride = bytesPerPixel * imageWidth; // bytes size of each row in the image
 
             return BitmapSource.Create(imageWidth, imageHeight, dpiX, dpiY, format, null, imageData, stride);
         }
@@ -357,10 +353,10 @@ namespace Thorlabs.TELDEVIA.Core
                 if (isImageForViewer && (bitmapImage.Format == PixelFormats.Gray16 || bitmapImage.Format == PixelFormats.Rgb48))
                 {
                     int imageWidth = bitmapImage.PixelWidth,
-                        imageHeigth = bitmapImage.PixelHeight,
+                        imageHeight = bitmapImage.PixelHeight,
                         numberOfChannels = bitmapImage.Format == PixelFormats.Gray16 ? 1 : 3;
 
-                    var pixelBuffer = new ushort[imageWidth * imageHeigth * numberOfChannels];
+                    var pixelBuffer = new ushort[imageWidth * imageHeight * numberOfChannels];
                     // The stride is in bytes: 2 bytes per 16-bit sample times the channels per
                     // pixel.
                     bitmapImage.CopyPixels(pixelBuffer, 2 * imageWidth * numberOfChannels, 0);
@@ -380,7 +376,7 @@ namespace Thorlabs.TELDEVIA.Core
                     // gray this equals the width; for Rgb24 it equals width*3.
                     int rowStride = (imageWidth * wrappingFormat.BitsPerPixel + 7) / 8; // 8-bit packing
 
-                    return BitmapSource.Create(imageWidth, imageHeigth, 96, 96, wrappingFormat, null, bytes, rowStride);
+                    return BitmapSource.Create(imageWidth, imageHeight, 96, 96, wrappingFormat, null, bytes, rowStride);
                 }
 
                 return bitmapImage;
@@ -392,11 +388,11 @@ namespace Thorlabs.TELDEVIA.Core
             {
                 // BitmapImage only accepts CacheOption and StreamSource between BeginInit and
                 // EndInit. OnLoad makes EndInit read the whole stream before the stream is closed.
-                var bitmapImageStub = (BitmapImage)bitmapImage;
-                bitmapImageStub.BeginInit();
-                bitmapImageStub.CacheOption = BitmapCacheOption.OnLoad;
-                bitmapImageStub.StreamSource = stream;
-                bitmapImageStub.EndInit();
+                var newBitmapImage = (BitmapImage)bitmapImage;
+                newBitmapImage.BeginInit();
+                newBitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                newBitmapImage.StreamSource = stream;
+                newBitmapImage.EndInit();
                 stream.Close();
             }
 
@@ -535,9 +531,9 @@ namespace Thorlabs.TELDEVIA.Core
         {
             // This is the right shift that maps the source depth down to 8 bits; e.g. 12 bits
             // shifts by 4. sourceBitDepth must be at least 8.
-            int bitVariance = sourceBitDepth - 8;
+            int bitShift = sourceBitDepth - 8;
             int lutEntries = (int)Math.Pow(2, sourceBitDepth);
-            int lutMaxBitDepth = lutEntries - 1;
+            int lutMaxValue = lutEntries - 1;
 
             //init the LUT
             byte[] lut = new byte[lutEntries];
@@ -545,21 +541,21 @@ namespace Thorlabs.TELDEVIA.Core
             // If maximumIntensity equals minimumIntensity, the difference is zero and the float
             // factor is infinite. Values above the minimum then clamp to full scale, and values
             // below clamp to zero.
-            float normalizationFactor = ((1f / (maximumIntensity - minimumIntensity)) * lutMaxBitDepth);
+            float normalizationFactor = ((1f / (maximumIntensity - minimumIntensity)) * lutMaxValue);
 
             for (int i = 0; i < lutEntries; i++)
             {
                 // The table stretches [min, max] across the full source range and then applies
                 // sourceScaler. For example, 12 bits, min 100, max 1100 and scaler 1 map i = 600
                 // to 500*4.095, which is 2047, then shifted gives 127.
-                int temporaryStorage = (int)(((i - minimumIntensity) * normalizationFactor) * sourceScaler);
+                int scaledValue = (int)(((i - minimumIntensity) * normalizationFactor) * sourceScaler);
 
                 // The value is clamped to the source range before the shift, so the byte cast can
                 // never wrap.
-                if (temporaryStorage < 0) temporaryStorage = 0;
-                if (temporaryStorage > lutMaxBitDepth) temporaryStorage = lutMaxBitDepth;
+                if (scaledValue < 0) scaledValue = 0;
+                if (scaledValue > lutMaxValue) scaledValue = lutMaxValue;
 
-                lut[i] = (byte)(temporaryStorage >> bitVariance);
+                lut[i] = (byte)(scaledValue >> bitShift);
             }
 
             return lut;
@@ -598,9 +594,8 @@ namespace Thorlabs.TELDEVIA.Core
                     fixed (int* pinnedHistogramInformation = &generatedHistogram[colorChannelIndex][0])
                     {
                         int currentRow;
-                        // Despite the name, this is samples per row, not bytes. The samples are
-                        // interleaved per pixel, so a row holds width*channels of them.
-                        int singleFullRowInBytes = (int)(imageWidth * channelCount);
+                        // The samples are interleaved per pixel, so a row holds width*channels of them.
+                        int samplesPerRow = (int)(imageWidth * channelCount);
 
                         var yEndPointExclusive = regionOfInterest.Y + regionOfInterest.Height;
                         var xEndPointExclusive = regionOfInterest.X + regionOfInterest.Width;
@@ -612,7 +607,7 @@ namespace Thorlabs.TELDEVIA.Core
                         {
                             for (int rowLoopIndex = regionOfInterest.Y; rowLoopIndex < yEndPointExclusive; rowLoopIndex++)
                             {
-                                currentRow = rowLoopIndex * singleFullRowInBytes;
+                                currentRow = rowLoopIndex * samplesPerRow;
 
                                 for (int columnLoopIndex = regionOfInterest.X; columnLoopIndex < xEndPointExclusive; columnLoopIndex++)
                                 {
@@ -631,7 +626,7 @@ namespace Thorlabs.TELDEVIA.Core
                 return;
             }
 
-            //This is to guarantee that the executing thread is gets blocked until the
+            //This is to guarantee that the executing thread is blocked until the
             // partitions of the job are completed
 
             for (int i = 0; i < channelCount; i++)
@@ -694,7 +689,7 @@ namespace Thorlabs.TELDEVIA.Core
 
             // This is raw bins per output bin and may be fractional; e.g. 2048 raw into 256 gives
             // 8, and 100 raw into 30 gives about 3.33.
-            var binningWidth = (float)histogramLengthInRaw / (float)numberOfOutputBins;
+            var binningWidth = (float)histogramLengthInRaw / numberOfOutputBins;
 
             float[][] outputHistogram = new float[numberOfColorChannels][];
             float[][] outputHistogramBinIntensity = new float[numberOfColorChannels][];
@@ -842,14 +837,14 @@ namespace Thorlabs.TELDEVIA.Core
         {
             // GetHbitmap creates a GDI handle that the garbage collector does not track. It must
             // be released with DeleteObject, or GDI handles leak on every call.
-            IntPtr ip = source.GetHbitmap();
+            IntPtr hBitmap = source.GetHbitmap();
 
             try
             {
                 // WPF copies the pixels here, so the handle can be deleted in the finally block
                 // while the returned source stays valid.
                 return Imaging.CreateBitmapSourceFromHBitmap(
-                    ip,
+                    hBitmap,
                     IntPtr.Zero,
                     new Int32Rect(0, 0, source.Width, source.Height),
                     BitmapSizeOptions.FromWidthAndHeight(source.Width, source.Height)
@@ -857,7 +852,7 @@ namespace Thorlabs.TELDEVIA.Core
             }
             finally
             {
-                DeleteObject(ip);
+                DeleteObject(hBitmap);
             }
         }
 
@@ -1044,7 +1039,7 @@ namespace Thorlabs.TELDEVIA.Core
         }
 
         /// <summary>
-        ///     returns a textural description of a measurement that is most natural for the "\nt","scale bar","graticule", etc in ImageOverlayViewmodel
+        ///     returns a textural description of a measurement that is most natural for the "scale bar","graticule", etc in ImageOverlayViewmodel
         /// </summary>
         /// <param name="initialWidth_mm"></param>
         /// <param name="textToDisplay"></param>
@@ -1166,15 +1161,15 @@ namespace Thorlabs.TELDEVIA.Core
             rowVal = 0;
             columnVal = 0;
 
-            string fileNameWithotExtension = Path.GetFileNameWithoutExtension(filename);
-            if (fileNameWithotExtension == null)
+            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filename);
+            if (fileNameWithoutExtension == null)
             {
                 throw new ArgumentNullException(MethodBase.GetCurrentMethod().ToString(), "ERROR: Filename '" + filename + "' not found.");
             }
 
             // The name must have exactly three underscore-separated parts, as in NAME_col_row. The
             // second part is the column and the third is the row.
-            string[] stringSubsetValues = fileNameWithotExtension.Split('_');
+            string[] stringSubsetValues = fileNameWithoutExtension.Split('_');
             if (stringSubsetValues.Length != 3)
             {
                 throw new FormatException(MethodBase.GetCurrentMethod() + "ERROR: Format of Filename '" + filename + "' is invalid.");
@@ -1425,8 +1420,8 @@ namespace Thorlabs.TELDEVIA.Core
         {
             int imageHeight = imageData.GetLength(0);
             int imageWidth = imageData.GetLength(1);
-            int histogramMaxVariance = (int)(Math.Pow(2, 16));
-            int[] imageDataHistogram = new int[histogramMaxVariance];
+            int histogramBinCount = (int)(Math.Pow(2, 16));
+            int[] imageDataHistogram = new int[histogramBinCount];
             int numTotalPixels = 0;
 
             // Firstly, we generate a histogram of the image
@@ -1443,7 +1438,7 @@ namespace Thorlabs.TELDEVIA.Core
 
             // Now calculate cutoff values  
             // Pixels beyond this count are cut off as being too intense to include in mapping to grayscale
-            int binsWithValuesAbovePercentile = (int)(numTotalPixels * (1 - 0.0005f)); // This is how many pixels are below the 99.95 percentile       
+            int pixelCountBelowPercentile = (int)(numTotalPixels * (1 - 0.0005f)); // This is how many pixels are below the 99.95 percentile       
             double maxSaturationValue = -1;
             int total = 0;
 
@@ -1451,7 +1446,7 @@ namespace Thorlabs.TELDEVIA.Core
             {
                 total += imageDataHistogram[i];
                 // The cutoff is the first intensity whose cumulative count goes past that number.
-                if (total > binsWithValuesAbovePercentile)
+                if (total > pixelCountBelowPercentile)
                 {
                     maxSaturationValue = i;
                     break;
@@ -1506,7 +1501,7 @@ namespace Thorlabs.TELDEVIA.Core
 
             // A fresh FileInfo is used on every call, following the advice in the summary, and
             // setting IsReadOnly writes the attribute at once.
-            var fileInfo = new FileInfo(filePath) {IsReadOnly = isReadOnly};
+            new FileInfo(filePath) {IsReadOnly = isReadOnly};
         }
 
         public static bool GetIsFileReadOnly(string filePath)
@@ -1553,15 +1548,15 @@ namespace Thorlabs.TELDEVIA.Core
         public static Bitmap Ushort3DArrayToBitmapColorImage(ushort[][,] colorImage, int imageBitDepth)
         {
             //This causes an issue on interation 3 for very short colord tiff images.
-            int systemPixelFormat = 137224;
+            var systemPixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
             var imageWidth = colorImage[0].GetLength(1);
             var imageHeight = colorImage[0].GetLength(0);
 
             //Number of channels in a color image
-            int bytesPerPixel = (systemPixelFormat == 137224) ? 3 : 4;
+            int bytesPerPixel = (systemPixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb) ? 3 : 4;
 
             //This is a transformation from 16bit data (2^16) to 8bit data (2^8)
-            int bitVariance = imageBitDepth - 8;
+            int bitShift = imageBitDepth - 8;
 
             Bitmap bitmap = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
@@ -1588,9 +1583,9 @@ namespace Thorlabs.TELDEVIA.Core
                     {
                         // In 24 bpp GDI+ memory, byte 0 is blue. Channel 0 is therefore shown as
                         // blue and channel 2 as red.
-                        bitmapBytes[bitmapBytes_index] = (byte)((colorImage[0][rows, cols]) >> bitVariance);
-                        bitmapBytes[bitmapBytes_index + 1] = (byte)((colorImage[1][rows, cols]) >> bitVariance);
-                        bitmapBytes[bitmapBytes_index + 2] = (byte)((colorImage[2][rows, cols]) >> bitVariance);
+                        bitmapBytes[bitmapBytes_index] = (byte)((colorImage[0][rows, cols]) >> bitShift);
+                        bitmapBytes[bitmapBytes_index + 1] = (byte)((colorImage[1][rows, cols]) >> bitShift);
+                        bitmapBytes[bitmapBytes_index + 2] = (byte)((colorImage[2][rows, cols]) >> bitShift);
                         bitmapBytes_index += bytesPerPixel;
                     }
                 }
@@ -1672,7 +1667,7 @@ namespace Thorlabs.TELDEVIA.Core
         /// where each index in the histogram returns the count of pixels with that intensity value.
         /// </summary>
         /// <param name="minimumBinNumber"> minimum brightness intensity will be based on bins with pixel intensity values of this amount or greater. This effectively filters any noise.</param>
-        /// <param name="maximumBinNumber">>maximum bind number is based on the bit depth of the camera, for 12-bit cameras, this value is 4096</param>
+        /// <param name="maximumBinNumber">maximum bin number is based on the bit depth of the camera, for 12-bit cameras, this value is 4096</param>
         /// <param name="realHistogramData">Histogram in which each index corresponds to a pixel intensity value, and the actual value corresponds to the number of pixels with that intensity value.</param>
         /// <param name="histogramMean">x-validation calculted mean of the camera histogram data, used for validation in unit testing.</param>
         /// <param name="histogramStandardDeviation">Standard deviation calculated from the mean, used for figuring out what a reasonable range of intensities should be for cameras/light sources.</param>
@@ -1686,11 +1681,11 @@ namespace Thorlabs.TELDEVIA.Core
             Verify.IsNotNull(realHistogramData, "realHistogramData");
 
             double[] numerator = new double[realHistogramData.Length];
-            double[] numerator2 = new double[realHistogramData.Length];
+            double[] squaredNumerator = new double[realHistogramData.Length];
             double[] denominator = new double[realHistogramData.Length];
 
             histogramMean = new double[realHistogramData.Length];
-            double[] histogramMean2 = new double[realHistogramData.Length];
+            double[] histogramMeanOfSquares = new double[realHistogramData.Length];
             histogramStandardDeviation = new double[realHistogramData.Length]; // Standard Deviation of a histogram
 
             // The min and max arrays are fixed at three entries, so at most three channels are
@@ -1708,7 +1703,7 @@ namespace Thorlabs.TELDEVIA.Core
                     numerator[hInd] += realHistogramData[hInd][bin] > 0 ? ((double)bin * realHistogramData[hInd][bin]) : 0;
                     // The cast to long is done before multiplying, so bin*bin*count cannot
                     // overflow int for high bins.
-                    numerator2[hInd] += (((long)bin) * bin * realHistogramData[hInd][bin]);
+                    squaredNumerator[hInd] += (((long)bin) * bin * realHistogramData[hInd][bin]);
                     denominator[hInd] += realHistogramData[hInd][bin];
 
                     if (realHistogramData[hInd][bin] > 0)
@@ -1730,11 +1725,11 @@ namespace Thorlabs.TELDEVIA.Core
                 //Mean of histogram = first moment
                 histogramMean[hInd] = numerator[hInd] / denominator[hInd];
 
-                //Mean^2 
-                histogramMean2[hInd] = numerator2[hInd] / denominator[hInd];
+                //Mean of squares = second moment
+                histogramMeanOfSquares[hInd] = squaredNumerator[hInd] / denominator[hInd];
 
-                //Mean^2 - (Mean^2)
-                histogramStandardDeviation[hInd] = Math.Sqrt(histogramMean2[hInd] - (histogramMean[hInd] * histogramMean[hInd]));
+                //Mean of squares - Mean^2
+                histogramStandardDeviation[hInd] = Math.Sqrt(histogramMeanOfSquares[hInd] - (histogramMean[hInd] * histogramMean[hInd]));
 
                 // Rounding can make the variance slightly negative, and Sqrt then returns NaN. NaN
                 // from an empty range is also mapped to 0 here, but the mean stays NaN.
