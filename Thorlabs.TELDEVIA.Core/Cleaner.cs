@@ -61,7 +61,7 @@ namespace Thorlabs.TELDEVIA.Core
                 throw new CleanupException(exceptionText, fullExceptionText == string.Empty ? null : fullExceptionText);
             }
             if (exceptionOrNull != null)
-            { // if there is no cleanup error, then re-throw the exception here.
+            {
                 // With no cleanup errors, a Cleaner built with an exception still throws here,
                 // wrapping that exception.
                 throw new GeneralException(exceptionOrNull.Message, exceptionOrNull.ToString(), exceptionOrNull);

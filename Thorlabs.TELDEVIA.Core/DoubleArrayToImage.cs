@@ -74,7 +74,7 @@ namespace Thorlabs.TELDEVIA.Core
         #region private functions
 
         /// <summary>
-        /// Returns a 256 index array of color values for determine gray, hot or jet palate color maps
+        /// Returns a 256 index array of color values for the gray, hot or jet palette color maps
         /// </summary>
         private static Color[] GetColorIndex(ColorMaps cMap)
         {
@@ -94,7 +94,7 @@ namespace Thorlabs.TELDEVIA.Core
 
                     case ColorMaps.Jet:
                         // Each channel is the same trapezoid shifted by 64. Index 0 is (0,0,127),
-                        // index 128 is (127,255,127) and index 255 is (127,0,0).
+                        // index 128 is (127,255,127) and index 255 is (131,0,0).
                         red = (int)JetBaseColor(i - 64);
                         green = (int)JetBaseColor(i);
                         blue = (int)JetBaseColor(i + 64);

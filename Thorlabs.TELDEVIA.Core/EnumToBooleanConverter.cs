@@ -28,11 +28,11 @@ namespace Thorlabs.TELDEVIA.Core
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (parameter is string enumValue1)
+            if (parameter is string enumValue)
             {
                 // Checking selects the parameter's member; unchecking leaves the bound value as
                 // it is.
-                return true.Equals(value) ? Enum.Parse(targetType, enumValue1) : Binding.DoNothing;
+                return true.Equals(value) ? Enum.Parse(targetType, enumValue) : Binding.DoNothing;
             }
 
             return DependencyProperty.UnsetValue;

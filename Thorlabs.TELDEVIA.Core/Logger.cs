@@ -11,7 +11,7 @@ namespace Thorlabs.TELDEVIA.Core
 {
 
     /// <summary>
-    /// The logger class writes messages to a log titled FilePath with a public message and an optional expert message
+    /// The logger class writes messages to a log titled FilePathWithFileExtension with a public message and an optional expert message
     /// </summary>
     public class Logger : DisposableBase, ILogger
     {

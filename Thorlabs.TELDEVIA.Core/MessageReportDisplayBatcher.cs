@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Design;
 namespace Thorlabs.TELDEVIA.Core
 {
     /// <summary>

@@ -7,9 +7,9 @@ namespace Thorlabs.TELDEVIA.Core
     {
         public const double NormalRootValueOfStandardRGBFormula = 2.4;
 
-        private static double GetGammaForAnIntensity(double colorPixelIntensity, double rootValueOfStandardRGBFormula_Normally2Point4)
+        private static double GetGammaForAnIntensity(double colorPixelIntensity, double rootValueOfStandardRGBFormula_normally2Point4)
         {
-            var gammaExponent = 1.0 / rootValueOfStandardRGBFormula_Normally2Point4;
+            var gammaExponent = 1.0 / rootValueOfStandardRGBFormula_normally2Point4;
             // Piecewise sRGB encoding, linear near black and a power curve above. With root 2.4,
             // intensity 0.5 gives about 0.735.
             var ret = colorPixelIntensity <= 0.0031308
@@ -36,12 +36,12 @@ namespace Thorlabs.TELDEVIA.Core
             var numberOfColorLevels = 1 << bitDepth;
 
             var ret = new List<ushort>();
-            var maxValueOfPillValue = (double)numberOfColorLevels - 1;
+            var maxPixelValue = (double)numberOfColorLevels - 1;
             for (var colorLevel = 0; colorLevel < numberOfColorLevels; colorLevel++)
             {
-                var gamma = GetGammaForAnIntensity(colorLevel / maxValueOfPillValue, rootValueOfStandardRGBFormula_normally2Point4);
+                var gamma = GetGammaForAnIntensity(colorLevel / maxPixelValue, rootValueOfStandardRGBFormula_normally2Point4);
                 // The cast truncates toward zero rather than rounding.
-                ret.Add((ushort)(gamma * maxValueOfPillValue));
+                ret.Add((ushort)(gamma * maxPixelValue));
             }
 
             return ret;

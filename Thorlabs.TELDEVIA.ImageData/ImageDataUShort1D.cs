@@ -92,7 +92,7 @@ namespace Thorlabs.TELDEVIA.ImageData
 
                 // Grey value weights red 0.3, green 0.6 and blue 0.1 (BGR offsets 2, 1, 0). The
                 // weights add to 1, so the result stays inside the ushort range. For example
-                // B=100, G=200, R=300 gives 30+120+10... no: 0.3*300 + 0.6*200 + 0.1*100 =
+                // B=100, G=200, R=300 gives 0.3*300 + 0.6*200 + 0.1*100 =
                 // 90+120+10 = 220. The cast truncates, so 220.9 would become 220.
                 return (ushort)(0.3 * ImageData_monoOrBGR[row * Width_pixels * NumberOfChannels + column * NumberOfChannels + 2] +
                                 0.6 * ImageData_monoOrBGR[row * Width_pixels * NumberOfChannels + column * NumberOfChannels + 1] +
@@ -140,7 +140,7 @@ namespace Thorlabs.TELDEVIA.ImageData
                 var numberOfBytes = (bitmapStride * height_pixels);
                 byte[] bitmapBytes = new byte[numberOfBytes];
 
-                ushort[] bytes = this.ImageData_monoOrBGR;
+                ushort[] sourceValues = this.ImageData_monoOrBGR;
                 int srcIndex = 0;
 
                 if (numberOfChannels == 3) // Color
@@ -152,9 +152,9 @@ namespace Thorlabs.TELDEVIA.ImageData
                         {
                             // Format24bppRgb is laid out in memory as blue, green, red, so the BGR
                             // source channels copy across in the same order.
-                            bitmapBytes[destIndex + 0] = (byte)(bytes[srcIndex + 0] >> numberOfBits_rightShift);
-                            bitmapBytes[destIndex + 1] = (byte)(bytes[srcIndex + 1] >> numberOfBits_rightShift);
-                            bitmapBytes[destIndex + 2] = (byte)(bytes[srcIndex + 2] >> numberOfBits_rightShift);
+                            bitmapBytes[destIndex + 0] = (byte)(sourceValues[srcIndex + 0] >> numberOfBits_rightShift);
+                            bitmapBytes[destIndex + 1] = (byte)(sourceValues[srcIndex + 1] >> numberOfBits_rightShift);
+                            bitmapBytes[destIndex + 2] = (byte)(sourceValues[srcIndex + 2] >> numberOfBits_rightShift);
 
                             destIndex += 3;
                             srcIndex += 3;
@@ -169,7 +169,7 @@ namespace Thorlabs.TELDEVIA.ImageData
                         for (int x = 0; x < width_pixels; ++x)
                         {
                             // A mono pixel is written to all three bytes, which shows as grey.
-                            byte b = (byte)(bytes[srcIndex] >> numberOfBits_rightShift);
+                            byte b = (byte)(sourceValues[srcIndex] >> numberOfBits_rightShift);
 
                             // Make all three rgb bytes the same
                             bitmapBytes[destIndex + 0] = b;
@@ -221,8 +221,6 @@ namespace Thorlabs.TELDEVIA.ImageData
                 encoder.Frames.Add(BitmapFrame.Create(src));
                 encoder.Save(fileStream);
             }
-
-            return;
         }
 
         /// <summary>
