@@ -194,8 +194,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         protected void RaiseOnDiagnosticsMessage(IFenmeNex sender, string publicErrorMessageOrNull, string privateErrorMessageOrNull)
         {    // Forward the events onto the client code.
-            var x = new DiagnosticsMessageEventArgs(publicErrorMessageOrNull, privateErrorMessageOrNull);
-            OnDiagnosticsMessage(sender, x);
+            OnDiagnosticsMessage(sender, new DiagnosticsMessageEventArgs(publicErrorMessageOrNull, privateErrorMessageOrNull));
         }
 
         /// <summary>

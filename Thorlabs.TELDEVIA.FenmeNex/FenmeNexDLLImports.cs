@@ -293,7 +293,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         /// <summary>
         /// Every pointer here refers to memory the native library owns. Copy the pixels before
-        /// calling into this camera again. The name says no frame can come back as null, so check
+        /// calling into this camera again. The name says a frame can come back as null, so check
         /// image_buffer before reading through it.
         /// </summary>
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
@@ -307,7 +307,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
-        public static unsafe extern int tl_camera_get_pixel_height(void* tl_camera_handle, out double pixel_width_nm);
+        public static unsafe extern int tl_camera_get_pixel_height(void* tl_camera_handle, out double pixel_height_um);
 
         /// <summary>
         /// All four arguments are ref, so they must be assigned before the call. The native side
@@ -327,7 +327,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
-        public static unsafe extern int tl_camera_get_sensor_height(void* tl_camera_handle, out Int32 image_height_pixels);
+        public static unsafe extern int tl_camera_get_sensor_height(void* tl_camera_handle, out Int32 sensor_height_pixels);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
@@ -335,7 +335,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
-        public static unsafe extern int tl_camera_get_sensor_pixel_width(void* tl_camera_handle, out double pixel_width_nm);
+        public static unsafe extern int tl_camera_get_sensor_pixel_width(void* tl_camera_handle, out double pixel_width_um);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
@@ -343,7 +343,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
-        public static unsafe extern int tl_camera_get_sensor_width(void* tl_camera_handle, out Int32 image_width_pixels);
+        public static unsafe extern int tl_camera_get_sensor_width(void* tl_camera_handle, out Int32 sensor_width_pixels);
 
         /// <summary>
         /// Size this buffer using tl_camera_get_serial_number_string_length_range.
@@ -434,7 +434,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]
-        public static unsafe extern int tl_camera_set_data_rate(void* tl_camera_handle, Int32 date_rate_enum);
+        public static unsafe extern int tl_camera_set_data_rate(void* tl_camera_handle, Int32 data_rate_enum);
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, SetLastError = true, BestFitMapping = false)]
         [SuppressUnmanagedCodeSecurity]

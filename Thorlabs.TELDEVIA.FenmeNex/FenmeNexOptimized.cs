@@ -57,135 +57,135 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                                 // the camera call throws, the request is already gone, so it is
                                 // not retried. The exception also ends the loop and faults the
                                 // task, and Dispose's Wait later rethrows it.
-                                var oldValue = lockableSharedData.RequestedOperationModeOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedOperationModeOrNull.Value;
                                 lockableSharedData.RequestedOperationModeOrNull = null;
-                                fenmeNex.OperationMode = oldValue;
+                                fenmeNex.OperationMode = requestedValue;
                             }
-                            if ( lockableSharedData.RequestedExposureTime_um_orNull.HasValue )
+                            if ( lockableSharedData.RequestedExposureTime_usOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedExposureTime_um_orNull.Value;
-                                lockableSharedData.RequestedExposureTime_um_orNull = null;
-                                fenmeNex.ExposureTime_us = oldValue;
+                                var requestedValue = lockableSharedData.RequestedExposureTime_usOrNull.Value;
+                                lockableSharedData.RequestedExposureTime_usOrNull = null;
+                                fenmeNex.ExposureTime_us = requestedValue;
                             }
                             if ( lockableSharedData.RequestedGainOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedGainOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedGainOrNull.Value;
                                 lockableSharedData.RequestedGainOrNull = null;
-                                fenmeNex.Gain = oldValue;
+                                fenmeNex.Gain = requestedValue;
                             }
                             if ( lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.Value;
                                 lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull = null;
-                                fenmeNex.FramesPerTrigger_zeroForUnlimited = oldValue;
+                                fenmeNex.FramesPerTrigger_zeroForUnlimited = requestedValue;
                             }
                             if ( lockableSharedData.RequestedBlackLevelOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedBlackLevelOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedBlackLevelOrNull.Value;
                                 lockableSharedData.RequestedBlackLevelOrNull = null;
-                                fenmeNex.BlackLevel = oldValue;
+                                fenmeNex.BlackLevel = requestedValue;
                             }
                             if ( lockableSharedData.RequestedDataRateOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedDataRateOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedDataRateOrNull.Value;
                                 lockableSharedData.RequestedDataRateOrNull = null;
-                                fenmeNex.DataRate = oldValue;
+                                fenmeNex.DataRate = requestedValue;
                                 // A BitDepth read that raced with the set may have cached the old
                                 // rate's depth, so it is read again from the camera.
                                 lockableSharedData.CachedBitDepthOrNull = null;
                             }
                             if ( lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.Value;
                                 lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull = null;
-                                fenmeNex.HotPixelCorrectionThreshold = oldValue;
+                                fenmeNex.HotPixelCorrectionThreshold = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsCoolingEnabledOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsCoolingEnabledOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsCoolingEnabledOrNull.Value;
                                 lockableSharedData.RequestedIsCoolingEnabledOrNull = null;
-                                fenmeNex.IsCoolingEnabled = oldValue;
+                                fenmeNex.IsCoolingEnabled = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull.Value;
                                 lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull = null;
-                                fenmeNex.IsHotPixelCorrectionEnabled = oldValue;
+                                fenmeNex.IsHotPixelCorrectionEnabled = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsLEDOnOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsLEDOnOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsLEDOnOrNull.Value;
                                 lockableSharedData.RequestedIsLEDOnOrNull = null;
-                                fenmeNex.IsLEDOn = oldValue;
+                                fenmeNex.IsLEDOn = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsNIRBoostEnabledOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsNIRBoostEnabledOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsNIRBoostEnabledOrNull.Value;
                                 lockableSharedData.RequestedIsNIRBoostEnabledOrNull = null;
-                                fenmeNex.IsNIRBoostEnabled = oldValue;
+                                fenmeNex.IsNIRBoostEnabled = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsTapBalanceEnabledOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsTapBalanceEnabledOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsTapBalanceEnabledOrNull.Value;
                                 lockableSharedData.RequestedIsTapBalanceEnabledOrNull = null;
-                                fenmeNex.IsTapBalanceEnabled = oldValue;
+                                fenmeNex.IsTapBalanceEnabled = requestedValue;
                             }
                             if ( lockableSharedData.RequestedIsHardwareTriggerActiveOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedIsHardwareTriggerActiveOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedIsHardwareTriggerActiveOrNull.Value;
                                 lockableSharedData.RequestedIsHardwareTriggerActiveOrNull = null;
-                                ((IFenmeNexInternal)fenmeNex).IsHardwareTriggerActive = oldValue;
+                                ((IFenmeNexInternal)fenmeNex).IsHardwareTriggerActive = requestedValue;
                             }
                             if ( lockableSharedData.RequestedMaximumNumberOfFramesToQueueOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedMaximumNumberOfFramesToQueueOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedMaximumNumberOfFramesToQueueOrNull.Value;
                                 lockableSharedData.RequestedMaximumNumberOfFramesToQueueOrNull = null;
-                                fenmeNex.MaximumNumberOfFramesToQueue = oldValue;
+                                fenmeNex.MaximumNumberOfFramesToQueue = requestedValue;
                             }
                             // Name uses null to mean "nothing pending" rather than a nullable
                             // wrapper. Because of that, setting Name to null never queues a
                             // change.
                             if ( lockableSharedData.RequestedNameOrNull != null )
                             {
-                                var oldValue = lockableSharedData.RequestedNameOrNull;
+                                var requestedValue = lockableSharedData.RequestedNameOrNull;
                                 lockableSharedData.RequestedNameOrNull = null;
-                                fenmeNex.Name = oldValue;
+                                fenmeNex.Name = requestedValue;
                             }
                             if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedROIAndBinOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedROIAndBinOrNull.Value;
                                 lockableSharedData.RequestedROIAndBinOrNull = null;
-                                fenmeNex.ROIAndBin = oldValue;
+                                fenmeNex.ROIAndBin = requestedValue;
                             }
                             if ( lockableSharedData.RequestedTapsOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedTapsOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedTapsOrNull.Value;
                                 lockableSharedData.RequestedTapsOrNull = null;
-                                fenmeNex.Taps = oldValue;
+                                fenmeNex.Taps = requestedValue;
                             }
                             if ( lockableSharedData.RequestedTriggerPolarityOrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedTriggerPolarityOrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedTriggerPolarityOrNull.Value;
                                 lockableSharedData.RequestedTriggerPolarityOrNull = null;
-                                fenmeNex.TriggerPolarity = oldValue;
+                                fenmeNex.TriggerPolarity = requestedValue;
                             }
                             if ( lockableSharedData.RequestedReservedParameter1OrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedReservedParameter1OrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedReservedParameter1OrNull.Value;
                                 lockableSharedData.RequestedReservedParameter1OrNull = null;
-                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter1 = oldValue;
+                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter1 = requestedValue;
                             }
                             if ( lockableSharedData.RequestedReservedParameter2OrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedReservedParameter2OrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedReservedParameter2OrNull.Value;
                                 lockableSharedData.RequestedReservedParameter2OrNull = null;
-                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter2 = oldValue;
+                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter2 = requestedValue;
                             }
                             if ( lockableSharedData.RequestedReservedParameter3OrNull.HasValue )
                             {
-                                var oldValue = lockableSharedData.RequestedReservedParameter3OrNull.Value;
+                                var requestedValue = lockableSharedData.RequestedReservedParameter3OrNull.Value;
                                 lockableSharedData.RequestedReservedParameter3OrNull = null;
-                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter3 = oldValue;
+                                ((IFenmeNexInternal)fenmeNex)._ReservedParameter3 = requestedValue;
                             }
                             if ( lockableSharedData.IsArmRequested )
                             {
@@ -198,7 +198,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         // waiting callers a chance to take the lock between passes.
                         Thread.Yield();
                     }
-                    ((IDisposable)fenmeNex).Dispose();
+                    fenmeNex.Dispose();
                 }, underlyingFenmeNex_transferringOwnership);
                 // These handlers are attached before the task starts, so no event raised once work
                 // begins is missed. Subscribers receive this wrapper as sender, not the camera.
@@ -236,7 +236,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     // camera.
                     if (task.IsFaulted)
                     {
-                        cleaner.Clean(() => ((IDisposable)lockableSharedData.UnderlyingFenmeNex).Dispose());
+                        cleaner.Clean(() => lockableSharedData.UnderlyingFenmeNex.Dispose());
                     }
                 }
             }
@@ -274,18 +274,18 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
 
         // IFenmeNex
-        public Range<uint> BinXRange { get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedBinXRangeOrNull == null ) lockableSharedData.CachedBinXRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).BinXRange; return lockableSharedData.CachedBinXRangeOrNull; } } }
-        public Range<uint> BinYRange { get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedBinYRangeOrNull == null ) lockableSharedData.CachedBinYRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).BinYRange; return lockableSharedData.CachedBinYRangeOrNull; } } }
+        public Range<uint> BinXRange { get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedBinXRangeOrNull == null ) lockableSharedData.CachedBinXRangeOrNull = lockableSharedData.UnderlyingFenmeNex.BinXRange; return lockableSharedData.CachedBinXRangeOrNull; } } }
+        public Range<uint> BinYRange { get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedBinYRangeOrNull == null ) lockableSharedData.CachedBinYRangeOrNull = lockableSharedData.UnderlyingFenmeNex.BinYRange; return lockableSharedData.CachedBinYRangeOrNull; } } }
         /// <summary>
         /// Waits only when a data rate change is pending, because that is the only queued change
         /// here that clears this cache.
         /// </summary>
-        public uint BitDepth { get { if ( lockableSharedData.RequestedDataRateOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedBitDepthOrNull.HasValue ) lockableSharedData.CachedBitDepthOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).BitDepth; return lockableSharedData.CachedBitDepthOrNull.Value; } } }
+        public uint BitDepth { get { if ( lockableSharedData.RequestedDataRateOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedBitDepthOrNull.HasValue ) lockableSharedData.CachedBitDepthOrNull = lockableSharedData.UnderlyingFenmeNex.BitDepth; return lockableSharedData.CachedBitDepthOrNull.Value; } } }
         public uint BlackLevel
         {
             // When a change is pending, the getter waits until it is applied. Otherwise it reads
             // the camera once and serves the cache from then on.
-            get { if ( lockableSharedData.RequestedBlackLevelOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedBlackLevelOrNull.HasValue ) lockableSharedData.CachedBlackLevelOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).BlackLevel; return lockableSharedData.CachedBlackLevelOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedBlackLevelOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedBlackLevelOrNull.HasValue ) lockableSharedData.CachedBlackLevelOrNull = lockableSharedData.UnderlyingFenmeNex.BlackLevel; return lockableSharedData.CachedBlackLevelOrNull.Value; } }
             // The cache takes the new value at once, so readers see it before the camera has it.
             // The request is what the worker later sends to the camera.
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedBlackLevelOrNull = value; lockableSharedData.RequestedBlackLevelOrNull = value; } }
@@ -294,16 +294,16 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// Ranges and fixed device properties are read from the camera once and then kept for the
         /// life of this wrapper. No setter clears them.
         /// </summary>
-        public Range<uint> BlackLevelRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedBlackLevelRangeOrNull == null ) lockableSharedData.CachedBlackLevelRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).BlackLevelRange; return lockableSharedData.CachedBlackLevelRangeOrNull; } } }
-        public ColorCorrectionMatrixOutputColorSpace CameraColorCorrectionMatrixOutputColorSpace { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull.HasValue ) lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).CameraColorCorrectionMatrixOutputColorSpace; return lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull.Value; } } }
-        public CameraSensorType CameraSensorType { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraSensorTypeOrNull.HasValue ) lockableSharedData.CachedCameraSensorTypeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).CameraSensorType; return lockableSharedData.CachedCameraSensorTypeOrNull.Value; } } }
-        public CameraUSBPortType CameraUSBPortType { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraUSBPortTypeOrNull.HasValue ) lockableSharedData.CachedCameraUSBPortTypeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).CameraUSBPortType; return lockableSharedData.CachedCameraUSBPortTypeOrNull.Value; } } }
-        public ColorFilterArrayPhase ColorFilterArrayPhase { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedColorFilterArrayPhaseOrNull.HasValue ) lockableSharedData.CachedColorFilterArrayPhaseOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ColorFilterArrayPhase; return lockableSharedData.CachedColorFilterArrayPhaseOrNull.Value; } } }
-        public PolarPhase PolarPhase { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedPolarPhaseOrNull.HasValue ) lockableSharedData.CachedPolarPhaseOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).PolarPhase; return lockableSharedData.CachedPolarPhaseOrNull.Value; } } }
-        public CommunicationInterface CommunicationInterface { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCommunicationInterfaceOrNull.HasValue ) lockableSharedData.CachedCommunicationInterfaceOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).CommunicationInterface; return lockableSharedData.CachedCommunicationInterfaceOrNull.Value; } } }
+        public Range<uint> BlackLevelRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedBlackLevelRangeOrNull == null ) lockableSharedData.CachedBlackLevelRangeOrNull = lockableSharedData.UnderlyingFenmeNex.BlackLevelRange; return lockableSharedData.CachedBlackLevelRangeOrNull; } } }
+        public ColorCorrectionMatrixOutputColorSpace CameraColorCorrectionMatrixOutputColorSpace { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull.HasValue ) lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull = lockableSharedData.UnderlyingFenmeNex.CameraColorCorrectionMatrixOutputColorSpace; return lockableSharedData.CachedCameraColorCorrectionMatrixOutputColorSpaceOrNull.Value; } } }
+        public CameraSensorType CameraSensorType { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraSensorTypeOrNull.HasValue ) lockableSharedData.CachedCameraSensorTypeOrNull = lockableSharedData.UnderlyingFenmeNex.CameraSensorType; return lockableSharedData.CachedCameraSensorTypeOrNull.Value; } } }
+        public CameraUSBPortType CameraUSBPortType { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCameraUSBPortTypeOrNull.HasValue ) lockableSharedData.CachedCameraUSBPortTypeOrNull = lockableSharedData.UnderlyingFenmeNex.CameraUSBPortType; return lockableSharedData.CachedCameraUSBPortTypeOrNull.Value; } } }
+        public ColorFilterArrayPhase ColorFilterArrayPhase { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedColorFilterArrayPhaseOrNull.HasValue ) lockableSharedData.CachedColorFilterArrayPhaseOrNull = lockableSharedData.UnderlyingFenmeNex.ColorFilterArrayPhase; return lockableSharedData.CachedColorFilterArrayPhaseOrNull.Value; } } }
+        public PolarPhase PolarPhase { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedPolarPhaseOrNull.HasValue ) lockableSharedData.CachedPolarPhaseOrNull = lockableSharedData.UnderlyingFenmeNex.PolarPhase; return lockableSharedData.CachedPolarPhaseOrNull.Value; } } }
+        public CommunicationInterface CommunicationInterface { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedCommunicationInterfaceOrNull.HasValue ) lockableSharedData.CachedCommunicationInterfaceOrNull = lockableSharedData.UnderlyingFenmeNex.CommunicationInterface; return lockableSharedData.CachedCommunicationInterfaceOrNull.Value; } } }
         public DataRate DataRate
         {
-            get { if ( lockableSharedData.RequestedDataRateOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedDataRateOrNull.HasValue ) lockableSharedData.CachedDataRateOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).DataRate; return lockableSharedData.CachedDataRateOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedDataRateOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedDataRateOrNull.HasValue ) lockableSharedData.CachedDataRateOrNull = lockableSharedData.UnderlyingFenmeNex.DataRate; return lockableSharedData.CachedDataRateOrNull.Value; } }
             // Bit depth follows from the data rate, so its cache is dropped here. The next
             // BitDepth read then waits for the rate change and asks the camera again.
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedDataRateOrNull = value; lockableSharedData.CachedBitDepthOrNull = null; lockableSharedData.RequestedDataRateOrNull = value; } }
@@ -315,23 +315,23 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public EEPStatus EEPStatus { get { WaitUntilIdle(); lock ( lockableSharedData ) { return lockableSharedData.UnderlyingFenmeNex.EEPStatus; } } }
         public uint ExposureTime_us
         {
-            get { if ( lockableSharedData.RequestedExposureTime_um_orNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedExposureTime_usOrNull.HasValue ) lockableSharedData.CachedExposureTime_usOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ExposureTime_us; return lockableSharedData.CachedExposureTime_usOrNull.Value; } }
-            set  { lock ( lockableSharedData ) { lockableSharedData.CachedExposureTime_usOrNull = value; lockableSharedData.RequestedExposureTime_um_orNull = value; } }
+            get { if ( lockableSharedData.RequestedExposureTime_usOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedExposureTime_usOrNull.HasValue ) lockableSharedData.CachedExposureTime_usOrNull = lockableSharedData.UnderlyingFenmeNex.ExposureTime_us; return lockableSharedData.CachedExposureTime_usOrNull.Value; } }
+            set  { lock ( lockableSharedData ) { lockableSharedData.CachedExposureTime_usOrNull = value; lockableSharedData.RequestedExposureTime_usOrNull = value; } }
         }
-        public Range<uint> ExposureTimeRange_us { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedExposureTimeRange_usOrNull == null ) lockableSharedData.CachedExposureTimeRange_usOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ExposureTimeRange_us; return lockableSharedData.CachedExposureTimeRange_usOrNull; } } }
+        public Range<uint> ExposureTimeRange_us { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedExposureTimeRange_usOrNull == null ) lockableSharedData.CachedExposureTimeRange_usOrNull = lockableSharedData.UnderlyingFenmeNex.ExposureTimeRange_us; return lockableSharedData.CachedExposureTimeRange_usOrNull; } } }
         /// <summary>
         /// FeatureList and FeatureValidFlags are read through the internal interface and cached
         /// like the other fixed values.
         /// </summary>
         public uint FeatureList { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedFeatureListOrNull.HasValue ) lockableSharedData.CachedFeatureListOrNull = ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).FeatureList; return lockableSharedData.CachedFeatureListOrNull.Value; } } }
         public uint FeatureValidFlags { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedFeatureValidFlagsOrNull.HasValue ) lockableSharedData.CachedFeatureValidFlagsOrNull = ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).FeatureValidFlags; return lockableSharedData.CachedFeatureValidFlagsOrNull.Value; } } }
-        public string FirmwareVersion { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedFirmwareVersionOrNull == null ) lockableSharedData.CachedFirmwareVersionOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).FirmwareVersion; return lockableSharedData.CachedFirmwareVersionOrNull; } } }
+        public string FirmwareVersion { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedFirmwareVersionOrNull == null ) lockableSharedData.CachedFirmwareVersionOrNull = lockableSharedData.UnderlyingFenmeNex.FirmwareVersion; return lockableSharedData.CachedFirmwareVersionOrNull; } } }
         public uint FramesPerTrigger_zeroForUnlimited
         {
-            get { if ( lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue ) lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).FramesPerTrigger_zeroForUnlimited; return lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue ) lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull = lockableSharedData.UnderlyingFenmeNex.FramesPerTrigger_zeroForUnlimited; return lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedFramesPerTrigger_zeroForUnlimitedOrNull = value; lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull = value; } }
         }
-        public Range<uint> FramesPerTriggerRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedFramesPerTriggerRangeOrNull == null ) lockableSharedData.CachedFramesPerTriggerRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).FramesPerTriggerRange; return lockableSharedData.CachedFramesPerTriggerRangeOrNull; } } }
+        public Range<uint> FramesPerTriggerRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedFramesPerTriggerRangeOrNull == null ) lockableSharedData.CachedFramesPerTriggerRangeOrNull = lockableSharedData.UnderlyingFenmeNex.FramesPerTriggerRange; return lockableSharedData.CachedFramesPerTriggerRangeOrNull; } } }
         /// <summary>
         /// Frame time depends on several settings, so any pending change is applied before the
         /// camera is asked. The value is not cached.
@@ -339,16 +339,16 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public float FrameTime_us { get { WaitUntilIdle(); lock ( lockableSharedData ) { return lockableSharedData.UnderlyingFenmeNex.FrameTime_us; } } }
         public uint Gain
         {
-            get { if (lockableSharedData.RequestedGainOrNull.HasValue) WaitUntilIdle(); lock ( lockableSharedData ) { if (!lockableSharedData.CachedGainOrNull.HasValue) lockableSharedData.CachedGainOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).Gain; return lockableSharedData.CachedGainOrNull.Value; } }
+            get { if (lockableSharedData.RequestedGainOrNull.HasValue) WaitUntilIdle(); lock ( lockableSharedData ) { if (!lockableSharedData.CachedGainOrNull.HasValue) lockableSharedData.CachedGainOrNull = lockableSharedData.UnderlyingFenmeNex.Gain; return lockableSharedData.CachedGainOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedGainOrNull = value; lockableSharedData.RequestedGainOrNull = value; } }
         }
-        public Range<uint> GainRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedGainRangeOrNull == null ) lockableSharedData.CachedGainRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).GainRange; return lockableSharedData.CachedGainRangeOrNull; } } }
+        public Range<uint> GainRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedGainRangeOrNull == null ) lockableSharedData.CachedGainRangeOrNull = lockableSharedData.UnderlyingFenmeNex.GainRange; return lockableSharedData.CachedGainRangeOrNull; } } }
         public uint HotPixelCorrectionThreshold
         {
-            get { if ( lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedHotPixelCorrectionThreshold.HasValue ) lockableSharedData.CachedHotPixelCorrectionThreshold = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).HotPixelCorrectionThreshold; return lockableSharedData.CachedHotPixelCorrectionThreshold.Value; } }
-            set  { lock ( lockableSharedData ) { lockableSharedData.CachedHotPixelCorrectionThreshold = value; lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull = value; } }
+            get { if ( lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedHotPixelCorrectionThresholdOrNull.HasValue ) lockableSharedData.CachedHotPixelCorrectionThresholdOrNull = lockableSharedData.UnderlyingFenmeNex.HotPixelCorrectionThreshold; return lockableSharedData.CachedHotPixelCorrectionThresholdOrNull.Value; } }
+            set  { lock ( lockableSharedData ) { lockableSharedData.CachedHotPixelCorrectionThresholdOrNull = value; lockableSharedData.RequestedHotPixelCorrectionThresholdOrNull = value; } }
         }
-        public Range<uint> HotPixelCorrectionThresholdRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull == null ) lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).HotPixelCorrectionThresholdRange; return lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull; } } }
+        public Range<uint> HotPixelCorrectionThresholdRange { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull == null ) lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull = lockableSharedData.UnderlyingFenmeNex.HotPixelCorrectionThresholdRange; return lockableSharedData.CachedHotPixelCorrectionThresholdRangeOrNull; } } }
         /// <summary>
         /// Image size changes with ROI and binning, so this waits for all pending changes and reads
         /// the camera every time.
@@ -361,11 +361,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         public Boolean IsArmed { get { if ( lockableSharedData.IsArmRequested ) WaitUntilIdle(); lock ( lockableSharedData ) { return lockableSharedData.UnderlyingFenmeNex.IsArmed; } } }
         public Boolean IsCoolingEnabled
         {
-            get { if ( lockableSharedData.RequestedIsCoolingEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsCoolingEnabledOrNull.HasValue ) lockableSharedData.CachedIsCoolingEnabledOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsCoolingEnabled; return lockableSharedData.CachedIsCoolingEnabledOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedIsCoolingEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsCoolingEnabledOrNull.HasValue ) lockableSharedData.CachedIsCoolingEnabledOrNull = lockableSharedData.UnderlyingFenmeNex.IsCoolingEnabled; return lockableSharedData.CachedIsCoolingEnabledOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedIsCoolingEnabledOrNull = value; lockableSharedData.RequestedIsCoolingEnabledOrNull = value; } }
         }
-        public Boolean IsCoolingSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsCoolingSupportedOrNull.HasValue ) lockableSharedData.CachedIsCoolingSupportedOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsCoolingSupported; return lockableSharedData.CachedIsCoolingSupportedOrNull.Value; } } }
-        public Boolean IsEEPSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsEEPSupportedOrNull.HasValue ) lockableSharedData.CachedIsEEPSupportedOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsEEPSupported; return lockableSharedData.CachedIsEEPSupportedOrNull.Value; } } }
+        public Boolean IsCoolingSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsCoolingSupportedOrNull.HasValue ) lockableSharedData.CachedIsCoolingSupportedOrNull = lockableSharedData.UnderlyingFenmeNex.IsCoolingSupported; return lockableSharedData.CachedIsCoolingSupportedOrNull.Value; } } }
+        public Boolean IsEEPSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsEEPSupportedOrNull.HasValue ) lockableSharedData.CachedIsEEPSupportedOrNull = lockableSharedData.UnderlyingFenmeNex.IsEEPSupported; return lockableSharedData.CachedIsEEPSupportedOrNull.Value; } } }
         public Boolean IsHardwareTriggerActive
         {
             get { if ( lockableSharedData.RequestedIsHardwareTriggerActiveOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsHardwareTriggerActiveOrNull.HasValue ) lockableSharedData.CachedIsHardwareTriggerActiveOrNull = ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsHardwareTriggerActive; return lockableSharedData.CachedIsHardwareTriggerActiveOrNull.Value; } }
@@ -373,24 +373,24 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
         public Boolean IsHotPixelCorrectionEnabled
         {
-            get { if ( lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull.HasValue ) lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsHotPixelCorrectionEnabled; return lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull.HasValue ) lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull = lockableSharedData.UnderlyingFenmeNex.IsHotPixelCorrectionEnabled; return lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedIsHotPixelCorrectionEnabledOrNull = value; lockableSharedData.RequestedIsHotPixelCorrectionEnabledOrNull = value; } }
         }
         public Boolean IsLEDOn
         {
-            get { if ( lockableSharedData.RequestedIsLEDOnOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsLEDOnOrNull.HasValue ) lockableSharedData.CachedIsLEDOnOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsLEDOn; return lockableSharedData.CachedIsLEDOnOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedIsLEDOnOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsLEDOnOrNull.HasValue ) lockableSharedData.CachedIsLEDOnOrNull = lockableSharedData.UnderlyingFenmeNex.IsLEDOn; return lockableSharedData.CachedIsLEDOnOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedIsLEDOnOrNull = value; lockableSharedData.RequestedIsLEDOnOrNull = value; } }
         }
-        public Boolean IsLEDSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsLEDSupportedOrNull.HasValue ) lockableSharedData.CachedIsLEDSupportedOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsLEDSupported; return lockableSharedData.CachedIsLEDSupportedOrNull.Value; } } }
+        public Boolean IsLEDSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsLEDSupportedOrNull.HasValue ) lockableSharedData.CachedIsLEDSupportedOrNull = lockableSharedData.UnderlyingFenmeNex.IsLEDSupported; return lockableSharedData.CachedIsLEDSupportedOrNull.Value; } } }
         public Boolean IsNIRBoostEnabled
         {
-            get { if ( lockableSharedData.RequestedIsNIRBoostEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsNIRBoostEnabledOrNull.HasValue ) lockableSharedData.CachedIsNIRBoostEnabledOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsNIRBoostEnabled; return lockableSharedData.CachedIsNIRBoostEnabledOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedIsNIRBoostEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsNIRBoostEnabledOrNull.HasValue ) lockableSharedData.CachedIsNIRBoostEnabledOrNull = lockableSharedData.UnderlyingFenmeNex.IsNIRBoostEnabled; return lockableSharedData.CachedIsNIRBoostEnabledOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedIsNIRBoostEnabledOrNull = value; lockableSharedData.RequestedIsNIRBoostEnabledOrNull = value; } }
         }
-        public Boolean IsNIRBoostSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsNIRBoostSupportedOrNull.HasValue ) lockableSharedData.CachedIsNIRBoostSupportedOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsNIRBoostSupported; return lockableSharedData.CachedIsNIRBoostSupportedOrNull.Value; } } }
+        public Boolean IsNIRBoostSupported { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsNIRBoostSupportedOrNull.HasValue ) lockableSharedData.CachedIsNIRBoostSupportedOrNull = lockableSharedData.UnderlyingFenmeNex.IsNIRBoostSupported; return lockableSharedData.CachedIsNIRBoostSupportedOrNull.Value; } } }
         public Boolean IsTapBalanceEnabled
         {
-            get { if ( lockableSharedData.RequestedIsTapBalanceEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsTapBalanceEnabledOrNull.HasValue ) lockableSharedData.CachedIsTapBalanceEnabledOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).IsTapBalanceEnabled; return lockableSharedData.CachedIsTapBalanceEnabledOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedIsTapBalanceEnabledOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedIsTapBalanceEnabledOrNull.HasValue ) lockableSharedData.CachedIsTapBalanceEnabledOrNull = lockableSharedData.UnderlyingFenmeNex.IsTapBalanceEnabled; return lockableSharedData.CachedIsTapBalanceEnabledOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedIsTapBalanceEnabledOrNull = value; lockableSharedData.RequestedIsTapBalanceEnabledOrNull = value; } }
         }
         public Int32 MaximumNumberOfFramesToQueue
@@ -400,42 +400,42 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             // camera.
             set  { lock ( lockableSharedData ) { lockableSharedData.RequestedMaximumNumberOfFramesToQueueOrNull = value; } }
         }
-        public String Model { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedModelOrNull == null ) lockableSharedData.CachedModelOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).Model; return lockableSharedData.CachedModelOrNull; } } }
+        public String Model { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedModelOrNull == null ) lockableSharedData.CachedModelOrNull = lockableSharedData.UnderlyingFenmeNex.Model; return lockableSharedData.CachedModelOrNull; } } }
         public String Name
         {
-            get { if ( lockableSharedData.RequestedNameOrNull != null ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedNameOrNull == null ) lockableSharedData.CachedNameOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).Name; return lockableSharedData.CachedNameOrNull; } }
+            get { if ( lockableSharedData.RequestedNameOrNull != null ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( lockableSharedData.CachedNameOrNull == null ) lockableSharedData.CachedNameOrNull = lockableSharedData.UnderlyingFenmeNex.Name; return lockableSharedData.CachedNameOrNull; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedNameOrNull = value; lockableSharedData.RequestedNameOrNull = value; } }
         }
         public Int32 NumberOfQueuedFrames { get { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.NumberOfQueuedFrames; } } }
         public OperationMode OperationMode
         {
-            get { if ( lockableSharedData.RequestedOperationModeOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedOperationModeOrNull.HasValue ) lockableSharedData.CachedOperationModeOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).OperationMode; return lockableSharedData.CachedOperationModeOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedOperationModeOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedOperationModeOrNull.HasValue ) lockableSharedData.CachedOperationModeOrNull = lockableSharedData.UnderlyingFenmeNex.OperationMode; return lockableSharedData.CachedOperationModeOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedOperationModeOrNull = value; lockableSharedData.RequestedOperationModeOrNull = value; } }
         }
         public ROIAndBin ROIAndBin
         {
-            get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedROIAndBinOrNull.HasValue ) lockableSharedData.CachedROIAndBinOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ROIAndBin; return lockableSharedData.CachedROIAndBinOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedROIAndBinOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedROIAndBinOrNull.HasValue ) lockableSharedData.CachedROIAndBinOrNull = lockableSharedData.UnderlyingFenmeNex.ROIAndBin; return lockableSharedData.CachedROIAndBinOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedROIAndBinOrNull = value; lockableSharedData.RequestedROIAndBinOrNull = value; } }
         }
-        public uint SensorHeight_pixels { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorHeight_pixelsOrNull.HasValue ) lockableSharedData.CachedSensorHeight_pixelsOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorHeight_pixels; return lockableSharedData.CachedSensorHeight_pixelsOrNull.Value; } } }
-        public float SensorPixelHeight_um { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelHeight_umOrNull.HasValue ) lockableSharedData.CachedSensorPixelHeight_umOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorPixelHeight_um; return ( float )lockableSharedData.CachedSensorPixelHeight_umOrNull.Value; } } }
-        public uint SensorPixelSize_bytes { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelSize_bytesOrNull.HasValue ) lockableSharedData.CachedSensorPixelSize_bytesOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorPixelSize_bytes; return lockableSharedData.CachedSensorPixelSize_bytesOrNull.Value; } } }
-        public float SensorPixelWidth_um { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelWidth_umOrNull.HasValue ) lockableSharedData.CachedSensorPixelWidth_umOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorPixelWidth_um; return ( float )lockableSharedData.CachedSensorPixelWidth_umOrNull.Value; } } }
+        public uint SensorHeight_pixels { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorHeight_pixelsOrNull.HasValue ) lockableSharedData.CachedSensorHeight_pixelsOrNull = lockableSharedData.UnderlyingFenmeNex.SensorHeight_pixels; return lockableSharedData.CachedSensorHeight_pixelsOrNull.Value; } } }
+        public float SensorPixelHeight_um { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelHeight_umOrNull.HasValue ) lockableSharedData.CachedSensorPixelHeight_umOrNull = lockableSharedData.UnderlyingFenmeNex.SensorPixelHeight_um; return lockableSharedData.CachedSensorPixelHeight_umOrNull.Value; } } }
+        public uint SensorPixelSize_bytes { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelSize_bytesOrNull.HasValue ) lockableSharedData.CachedSensorPixelSize_bytesOrNull = lockableSharedData.UnderlyingFenmeNex.SensorPixelSize_bytes; return lockableSharedData.CachedSensorPixelSize_bytesOrNull.Value; } } }
+        public float SensorPixelWidth_um { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorPixelWidth_umOrNull.HasValue ) lockableSharedData.CachedSensorPixelWidth_umOrNull = lockableSharedData.UnderlyingFenmeNex.SensorPixelWidth_um; return lockableSharedData.CachedSensorPixelWidth_umOrNull.Value; } } }
         /// <summary>
         /// Waits for all pending changes before the first read, so the cached value reflects the
         /// settings current at that moment. It is not read again afterwards.
         /// </summary>
-        public uint SensorReadoutTime_ns { get { WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorReadoutTime_nsOrNull.HasValue ) lockableSharedData.CachedSensorReadoutTime_nsOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorReadoutTime_ns; return lockableSharedData.CachedSensorReadoutTime_nsOrNull.Value; } } }
-        public uint SensorWidth_pixels { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorWidth_pixelsOrNull.HasValue ) lockableSharedData.CachedSensorWidth_pixelsOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SensorWidth_pixels; return lockableSharedData.CachedSensorWidth_pixelsOrNull.Value; } } }
-        public String SerialNumber { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedSerialNumberOrNull == null ) lockableSharedData.CachedSerialNumberOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).SerialNumber; return lockableSharedData.CachedSerialNumberOrNull; } } }
+        public uint SensorReadoutTime_ns { get { WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorReadoutTime_nsOrNull.HasValue ) lockableSharedData.CachedSensorReadoutTime_nsOrNull = lockableSharedData.UnderlyingFenmeNex.SensorReadoutTime_ns; return lockableSharedData.CachedSensorReadoutTime_nsOrNull.Value; } } }
+        public uint SensorWidth_pixels { get { lock ( lockableSharedData ) { if ( !lockableSharedData.CachedSensorWidth_pixelsOrNull.HasValue ) lockableSharedData.CachedSensorWidth_pixelsOrNull = lockableSharedData.UnderlyingFenmeNex.SensorWidth_pixels; return lockableSharedData.CachedSensorWidth_pixelsOrNull.Value; } } }
+        public String SerialNumber { get { lock ( lockableSharedData ) { if ( lockableSharedData.CachedSerialNumberOrNull == null ) lockableSharedData.CachedSerialNumberOrNull = lockableSharedData.UnderlyingFenmeNex.SerialNumber; return lockableSharedData.CachedSerialNumberOrNull; } } }
         public Taps Taps
         {
-            get { if ( lockableSharedData.RequestedTapsOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedTapsOrNull.HasValue ) lockableSharedData.CachedTapsOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).Taps; return lockableSharedData.CachedTapsOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedTapsOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedTapsOrNull.HasValue ) lockableSharedData.CachedTapsOrNull = lockableSharedData.UnderlyingFenmeNex.Taps; return lockableSharedData.CachedTapsOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedTapsOrNull = value; lockableSharedData.RequestedTapsOrNull = value; } }
         }
         public TriggerPolarity TriggerPolarity
         {
-            get { if ( lockableSharedData.RequestedTriggerPolarityOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedTriggerPolarityOrNull.HasValue ) lockableSharedData.CachedTriggerPolarityOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).TriggerPolarity; return lockableSharedData.CachedTriggerPolarityOrNull.Value; } }
+            get { if ( lockableSharedData.RequestedTriggerPolarityOrNull.HasValue ) WaitUntilIdle(); lock ( lockableSharedData ) { if ( !lockableSharedData.CachedTriggerPolarityOrNull.HasValue ) lockableSharedData.CachedTriggerPolarityOrNull = lockableSharedData.UnderlyingFenmeNex.TriggerPolarity; return lockableSharedData.CachedTriggerPolarityOrNull.Value; } }
             set  { lock ( lockableSharedData ) { lockableSharedData.CachedTriggerPolarityOrNull = value; lockableSharedData.RequestedTriggerPolarityOrNull = value; } }
         }
         /// <summary>
@@ -452,8 +452,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// <summary>
         /// The cached array itself is returned, so every caller shares the same instance.
         /// </summary>
-        public Single[] GetCameraColorCorrectionMatrix() { lock ( lockableSharedData ) { if ( lockableSharedData.CachedCameraColorCorrectionMatrixOrNull == null ) lockableSharedData.CachedCameraColorCorrectionMatrixOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).GetCameraColorCorrectionMatrix(); return lockableSharedData.CachedCameraColorCorrectionMatrixOrNull; } }
-        public Single[] GetDefaultWhiteBalanceMatrix() { lock ( lockableSharedData ) { if ( lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull == null ) lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull = ( ( IFenmeNex )( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).GetDefaultWhiteBalanceMatrix(); return lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull; } }
+        public Single[] GetCameraColorCorrectionMatrix() { lock ( lockableSharedData ) { if ( lockableSharedData.CachedCameraColorCorrectionMatrixOrNull == null ) lockableSharedData.CachedCameraColorCorrectionMatrixOrNull = lockableSharedData.UnderlyingFenmeNex.GetCameraColorCorrectionMatrix(); return lockableSharedData.CachedCameraColorCorrectionMatrixOrNull; } }
+        public Single[] GetDefaultWhiteBalanceMatrix() { lock ( lockableSharedData ) { if ( lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull == null ) lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull = lockableSharedData.UnderlyingFenmeNex.GetDefaultWhiteBalanceMatrix(); return lockableSharedData.CachedDefaultWhiteBalanceMatrixOrNull; } }
         public Boolean GetIsDataRateSupported(DataRate dataRate) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsDataRateSupported(dataRate); } }
         public Boolean GetIsOperationModeSupported(OperationMode operationMode) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsOperationModeSupported(operationMode); } }
         public Boolean GetIsTapsSupported(Taps taps) { lock (lockableSharedData) { return lockableSharedData.UnderlyingFenmeNex.GetIsTapsSupported(taps); } }
@@ -493,7 +493,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     // left out, reads after setting it could see the camera's old value.
                     keepWaiting =   lockableSharedData.IsArmRequested ||
                         lockableSharedData.IsDisarmRequested ||
-                        lockableSharedData.RequestedExposureTime_um_orNull.HasValue ||
+                        lockableSharedData.RequestedExposureTime_usOrNull.HasValue ||
                         lockableSharedData.RequestedGainOrNull.HasValue ||
                         lockableSharedData.RequestedOperationModeOrNull.HasValue ||
                         lockableSharedData.RequestedFramesPerTrigger_zeroForUnlimitedOrNull.HasValue ||
@@ -553,7 +553,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             public Range<uint> CachedFramesPerTriggerRangeOrNull;
             public uint? CachedGainOrNull;
             public Range<uint> CachedGainRangeOrNull;
-            public uint? CachedHotPixelCorrectionThreshold;
+            public uint? CachedHotPixelCorrectionThresholdOrNull;
             public Range<uint> CachedHotPixelCorrectionThresholdRangeOrNull;
             public bool? CachedIsCoolingEnabledOrNull;
             public bool? CachedIsCoolingSupportedOrNull;
@@ -588,7 +588,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             public bool IsDisarmRequested;
             public uint? RequestedBlackLevelOrNull;
             public DataRate? RequestedDataRateOrNull;
-            public uint? RequestedExposureTime_um_orNull;
+            public uint? RequestedExposureTime_usOrNull;
             public uint? RequestedFramesPerTrigger_zeroForUnlimitedOrNull;
             public uint? RequestedGainOrNull;
             public uint? RequestedHotPixelCorrectionThresholdOrNull;

@@ -91,9 +91,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     throw new InvalidOperationException("The FenmeNexSDK is already open.");
                 }
                 fenmeNexSDK1DotNet = new thorlabs_teldevia_camera_sdk1_cli.TeldeviaSDKDotNet();
-                bool FirstInit;
-                FirstInit = fenmeNexSDK1DotNet.Open();
-                if (FirstInit == false)
+                if (fenmeNexSDK1DotNet.Open() == false)
                 {
                     throw new GeneralException("Unable to open the TELDEVIA SDK.");
                 }
