@@ -63,8 +63,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 this.lockableSharedData.SDK2Camera = sdk2Camera;
 
                 // If disarming or reading the firmware version fails, the constructor cleans up
-                // through ConstructorCleaner and throws an InvalidOperationException naming the
-                // serial number.
+                // through Cleaner.CleanConstructor and throws with a message naming the serial
+                // number.
                 this.Disarm();
 
                 if (isVerboseDiagnosticsMessagingEnabled)
@@ -94,23 +94,22 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             // The cleaner runs each step even if an earlier one throws, and collects a failing
             // close code as a message rather than stopping.
-            using (var cleaner = new Cleaner((Exception)null))
+            using (var cleaner = new Cleaner())
             {
                 lock (this.lockableSharedData)
                 {
-                    cleaner.Clean(new Action(() => base.Dispose()));
+                    cleaner.Clean(() => base.Dispose());
                     cleaner.Clean(
-                        new Action(
-                            () =>
+                        () =>
+                        {
+                            int ret = FenmeNexDLLImports.tl_camera_close_camera(this.lockableSharedData.SDK2Camera);
+                            if (ret != 0)
                             {
-                                int ret = FenmeNexDLLImports.tl_camera_close_camera(this.lockableSharedData.SDK2Camera);
-                                if (ret != 0)
-                                {
-                                    cleaner.AddMessage(
-                                        nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_close_camera)
-                                        + " error: (Error Code " + ret + ")");
-                                }
-                            }));
+                                cleaner.AddMessage(
+                                    nameof(FenmeNex2) + ": " + nameof(FenmeNexDLLImports.tl_camera_close_camera)
+                                    + " error: (Error Code " + ret + ")");
+                            }
+                        });
                 }
             }
         }
@@ -237,9 +236,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             // negative before being sent.
             set
             {
-                uint blackLevel = value;
-
-                if (FenmeNexDLLImports.tl_camera_set_black_level(this.lockableSharedData.SDK2Camera, (int)blackLevel) != 0)
+                if (FenmeNexDLLImports.tl_camera_set_black_level(this.lockableSharedData.SDK2Camera, (int)value) != 0)
                 {
                     throw CreateNotSupportedException("BlackLevel not supported.");
                 }
@@ -261,7 +258,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
                 if (retVal != 0)
                 {
-                    return new Range<uint>((uint)0, 0);
+                    return new Range<uint>(0, 0);
                 }
 
                 return new Range<uint>((uint)minValue, (uint)maxValue);
@@ -540,7 +537,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     // 1000000 = 50 frames per second.
                     var ret = FenmeNexDLLImports.tl_camera_get_frame_time(
                         this.lockableSharedData.SDK2Camera,
-                        out var framesPerUs);
+                        out var frameTime_us);
                     if (ret != 0)
                     {
                         throw new InvalidOperationException(
@@ -548,7 +545,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                             + " error: (Error Code " + ret + ")");
                     }
 
-                    return 1.0 / (double)(framesPerUs) * 1000000;
+                    return 1.0 / frameTime_us * 1000000;
                 }
             }
         }
@@ -631,7 +628,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 int ret = FenmeNexDLLImports.tl_camera_get_frame_time(
                     this.lockableSharedData.SDK2Camera,
-                    out var framesPerUs);
+                    out var frameTime_us);
                 if (ret != 0)
                 {
                     throw new InvalidOperationException(
@@ -639,7 +636,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         + ret + ")");
                 }
 
-                return framesPerUs;
+                return frameTime_us;
             }
         }
 
@@ -662,9 +659,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
             set
             {
-                uint gain = value;
-
-                var ret = FenmeNexDLLImports.tl_camera_set_gain(this.lockableSharedData.SDK2Camera, (int)gain);
+                var ret = FenmeNexDLLImports.tl_camera_set_gain(this.lockableSharedData.SDK2Camera, (int)value);
                 if (ret != 0)
                 {
                     throw new InvalidOperationException(
@@ -1238,10 +1233,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
             set
             {
-                var operationMode = value;
                 int ret = FenmeNexDLLImports.tl_camera_set_operation_mode(
                     this.lockableSharedData.SDK2Camera,
-                    operationMode);
+                    value);
                 if (ret != 0)
                 {
                     throw new InvalidOperationException(
@@ -1353,10 +1347,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     this.lockableSharedData.SDK2Camera,
                     out int upper_left_x_min,
                     out int upper_left_y_min,
-                    out int upper_left_x_max,
-                    out int upper_left_y_max,
                     out int lower_right_x_min,
                     out int lower_right_y_min,
+                    out int upper_left_x_max,
+                    out int upper_left_y_max,
                     out int lower_right_x_max,
                     out int lower_right_y_max);
 
@@ -1367,9 +1361,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         + " error: (Error Code " + retVal + ")");
                 }
 
-                // The maximum origin is taken as the largest lower-right x minus the largest
-                // upper-left x.
-                return new Range<uint>((uint)upper_left_x_min, (uint)(lower_right_x_max - upper_left_x_max));
+                // The maximum origin is taken as the largest lower-right x minus the smallest
+                // lower-right x.
+                return new Range<uint>((uint)upper_left_x_min, (uint)(lower_right_x_max - lower_right_x_min));
             }
         }
 
@@ -1381,10 +1375,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     this.lockableSharedData.SDK2Camera,
                     out int upper_left_x_min,
                     out int upper_left_y_min,
-                    out int upper_left_x_max,
-                    out int upper_left_y_max,
                     out int lower_right_x_min,
                     out int lower_right_y_min,
+                    out int upper_left_x_max,
+                    out int upper_left_y_max,
                     out int lower_right_x_max,
                     out int lower_right_y_max);
 
@@ -1395,9 +1389,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         + " error: (Error Code " + retVal + ")");
                 }
 
-                // The maximum origin is taken as the largest lower-right y minus the largest
-                // upper-left y, the same as for x.
-                return new Range<uint>((uint)upper_left_y_min, (uint)(lower_right_y_max - upper_left_y_max));
+                // The maximum origin is taken as the largest lower-right y minus the smallest
+                // lower-right y, the same as for x.
+                return new Range<uint>((uint)upper_left_y_min, (uint)(lower_right_y_max - lower_right_y_min));
             }
         }
 
@@ -1580,10 +1574,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
             set
             {
-                var triggerPolarity = value;
                 var ret = FenmeNexDLLImports.tl_camera_set_trigger_polarity(
                     this.lockableSharedData.SDK2Camera,
-                    triggerPolarity);
+                    value);
                 if (ret != 0)
                 {
                     throw new InvalidOperationException(
@@ -1656,7 +1649,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             // delivered after arming belongs to this run.
             this.FreeAllButGivenNumberOfFrames(0); // This could take a moment, and all of that allocated memory will need to be freed.
 
-            // get a copy of the camera's OperationMode for the callback thread
+            // get copies of the camera's settings for the callback thread and IssueSoftwareTrigger
 
             lock (this.lockableSharedData)
             {
@@ -1784,8 +1777,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         /// <summary>
-        /// Preset0 and FullSpeed are always reported as unsupported without asking the driver. Only
-        /// HighSpeed and FrameRateControl are queried, and any other value throws.
+        /// ReadoutSpeed20MHz and ReadoutSpeed40MHz are always reported as unsupported without
+        /// asking the driver. Only FPS30 and FPS50 are queried, and any other value throws.
         /// </summary>
         public override unsafe bool GetIsDataRateSupported(DataRate dataRate)
         {
@@ -1817,7 +1810,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         /// <summary>
         /// Support is fixed here rather than queried. Software, hardware and bulb triggering are
-        /// accepted, Unknown and DataAcquisition are not, and any unlisted value throws
+        /// accepted, Reserved1 and Reserved2 are not, and any unlisted value throws
         /// ArgumentException.
         /// </summary>
         public override bool GetIsOperationModeSupported(OperationMode operationMode)
@@ -2054,14 +2047,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// Skips the callback once the camera is disposed, because a posted invocation can run
         /// after Dispose.
         /// </summary>
-        private void InvokeTextCallback([NotNull] string str, int handle)
+        private void InvokeTextCallback([NotNull] string text, int context)
         {
             if (this.IsDisposed)
             {
                 return;
             }
 
-            this.managedTextCallBack?.Invoke(str, handle);
+            this.managedTextCallBack?.Invoke(text, context);
         }
 
         /// <summary>
@@ -2096,9 +2089,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
             // The native buffer is copied out before the lock is taken, so the driver's memory is
             // not referenced after the callback returns.
-            for (int indexCopy = 0; indexCopy < pixelCountToCopy; ++indexCopy)
+            for (int pixelIndex = 0; pixelIndex < pixelCountToCopy; ++pixelIndex)
             {
-                arrayCopy[indexCopy] = imageBuffer[indexCopy];
+                arrayCopy[pixelIndex] = imageBuffer[pixelIndex];
             }
 
             // Exceptions must be silenced since callback thread is a native thread.
@@ -2118,13 +2111,12 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                         return;
                     }
 
-                    var imageDataFormat = ImageDataFormat.MonoChrome;
                     var imageData = new ImageDataUShort1D(
                         arrayCopy,
                         imageWidthOrNullCopy.Value,
                         imageHeightOrNullCopy.Value,
                         bitDepthOrNullCopy.Value,
-                        imageDataFormat);
+                        ImageDataFormat.MonoChrome);
 
                     // This keeps the queue at no more than MaximumNumberOfFramesToQueue after the
                     // add. With a maximum of 1, every queued frame is freed so the new frame
