@@ -103,7 +103,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         internal FenmeNex1(string serialNumber, FenmeNex1NotifyWhenDisposed notifyWhenDisposed, TeldeviaCameraDotNet fenmeNexDotNet, bool isVerboseDiagnosticsMessagingEnabled, FenmeNexInterfaces.IFenmeNexSDK fenmeNexSDK)
             : base(isVerboseDiagnosticsMessagingEnabled)
         {
-            try // (ConstructorCleaner.EnsureExceptionThrownOrExecute)
+            try
             {
                 Verify.IsNotNullOrWhitespace(serialNumber, "serialNumber");
                 Verify.IsNotNull(notifyWhenDisposed, "notifyWhenDisposed");
@@ -123,7 +123,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
                 // Runs before any other setup, so the camera starts stopped and without a
                 // notification callback. Arm installs the callback later.
-                this.Disarm(); // This sets a notification call-back that we want.
+                this.Disarm();
 
                 lock (this.lockableSharedData)
                 {
@@ -141,7 +141,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     // Only the camera-error control event is acted on. It is reported as
                     // OnCameraDisconnect. The lambda captures this, so the SDK keeps the camera
                     // reachable until Dispose clears the callback.
-                    this.lockableSharedData.TeldeviaCameraDotNet.SetManagedCameraControlCallBack((controlID, cameraHandle) => this.CameraControlCallback__invokedOnSDKThread((int)controlID, cameraHandle));
+                    this.lockableSharedData.TeldeviaCameraDotNet.SetManagedCameraControlCallBack((controlID, context) => this.CameraControlCallback__invokedOnSDKThread((int)controlID, context));
                 }
 
                 // This reads from the camera, so a communication failure here also aborts
@@ -153,7 +153,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     this.ReportMessage("FenmeNex2: Opened camera with serial number '" + serialNumber + "' with firmware version: " + this.FirmwareVersion);
                 }
             }
-            catch (Exception e) // (ConstructorCleaner.EnsureExceptionThrownOrExecute)
+            catch (Exception e)
             {
                 // The original message is kept in the text. The wrapped exception is passed on
                 // together with this half-built instance.
@@ -399,7 +399,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         /// <summary>
-        /// Gets or sets the re-served 6.
+        /// Gets the reserved 6.
         /// </summary>
         public override float _ReservedParameter6
         {
@@ -434,7 +434,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         /// <summary>
-        /// Gets or sets the re-served 5.
+        /// Gets the reserved 5.
         /// </summary>
         public override float _ReservedParameter5
         {
@@ -726,10 +726,10 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 uint hasCooling;
-                uint cmdFlag;
+                uint minValue;
                 // The second value from GetParamInfo acts here as a support flag, where any
                 // nonzero value means supported. The first value is discarded.
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_COOLING_MODE, out cmdFlag, out hasCooling);
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_COOLING_MODE, out minValue, out hasCooling);
                 return hasCooling == 0 ? false : true;
             }
         }
@@ -839,7 +839,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // The raw camera code is cast straight to the enum, so the two must use the same
                 // numbering.
-                return (FenmeNexInterfaces.TriggerPolarity)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIG_POLARITY);
+                return (FenmeNexInterfaces.TriggerPolarity)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_HW_TRIG_POLARITY);
             }
 
             set
@@ -872,14 +872,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         /// <summary>
         /// Gets a value indicating whether an LED is supported.
-        /// The feature is supported by USB camera only. Check with TELDEVIA_PARAM_ID.TELDEVIA_PARAM_ID_COMMUNICATIONINTERFACE.
+        /// The feature is supported by USB camera only. Check with CommunicationInterface.
         /// The value USB2 will be turned in to 2 by the SDK in case of a TL2_540 series camera.
         /// </summary>
         public override bool IsLEDSupported
         {
             get
             {
-                // Only an exact USB2 interface value counts. Every other interface reports no LED,
+                // Only an exact USB interface value counts. Every other interface reports no LED,
                 // and switching the LED on then fails its check.
                 return this.CommunicationInterface == FenmeNexInterfaces.CommunicationInterface.USB;
             }
@@ -1001,8 +1001,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             get
             {
                 uint isSupported;
-                uint cmdFlag;
-                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED, out cmdFlag, out isSupported);
+                uint minValue;
+                this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_IS_NIR_BOOST_ENABLED, out minValue, out isSupported);
                 return isSupported == 0 ? false : true;
             }
         }
@@ -1055,7 +1055,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         {
             get
             {
-                return (FenmeNexInterfaces.DataRate)(int)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_READOUT_SPEED_INDEX);
+                return (FenmeNexInterfaces.DataRate)this._GetParameter_uint((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_READOUT_SPEED_INDEX);
             }
             set
             {
@@ -1074,7 +1074,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
 
         /// <summary>
-        /// Gets or sets the re-served 1.
+        /// Gets or sets the reserved 1.
         /// </summary>
         public override uint _ReservedParameter1
         {
@@ -1091,7 +1091,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         /// <summary>
-        /// Gets or sets the re-served 2.
+        /// Gets or sets the reserved 2.
         /// </summary>
         public override uint _ReservedParameter2
         {
@@ -1108,7 +1108,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         }
 
         /// <summary>
-        /// Gets or sets the re-served 3.
+        /// Gets or sets the reserved 3.
         /// </summary>
         public override uint _ReservedParameter3
         {
@@ -1398,8 +1398,8 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         public override bool GetIsDataRateSupported(FenmeNexInterfaces.DataRate dataRate)
         {
-            // A fixed table. Only 10 and 20 fps are reported as supported, whatever the camera
-            // reports.
+            // A fixed table. Only ReadoutSpeed20MHz and ReadoutSpeed40MHz are reported as
+            // supported, whatever the camera reports.
             switch (dataRate)
             {
                 case FenmeNexInterfaces.DataRate.ReadoutSpeed20MHz:
@@ -1580,9 +1580,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 double[] colWhiteBalMatrix = this.lockableSharedData.TeldeviaCameraDotNet.GetDefaultWhiteBalanceMatrix();
 
                 // Convert the white balance matrix to float.
-                float[] colWhiteBalMatrix_FL = colWhiteBalMatrix.Select(f => (float)f).ToArray();
-
-                return colWhiteBalMatrix_FL;
+                return colWhiteBalMatrix.Select(f => (float)f).ToArray();
             }
         }
 
@@ -1719,11 +1717,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// <summary>
         /// Unlike the other getters, this returns the SDK's success flag instead of throwing.
         /// </summary>
-        public bool _GetPrivateParameter_ulong(TELDEVIA_PRIVATE_PARAM_ID param_id, ref ulong[] privateParameterData)
+        public bool _GetPrivateParameter_ulong(TELDEVIA_PRIVATE_PARAM_ID parameterID, ref ulong[] privateParameterData)
         {
             lock (this.lockableSharedData)
             {
-                return this.lockableSharedData.TeldeviaCameraDotNet.GetPrivateParameter_ulong(param_id, ref privateParameterData);
+                return this.lockableSharedData.TeldeviaCameraDotNet.GetPrivateParameter_ulong(parameterID, ref privateParameterData);
             }
         }
 
@@ -1749,17 +1747,17 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // Null clears the SDK text callback. Otherwise the handler is wrapped so the SDK
                 // gets a delegate of its own type.
-                this.lockableSharedData.TeldeviaCameraDotNet.SetManagedTextCallBack(reservedCommandCallback == null ? (ManagedTextCallBackDelegate)null : (x, y) => reservedCommandCallback(x, y));
+                this.lockableSharedData.TeldeviaCameraDotNet.SetManagedTextCallBack(reservedCommandCallback == null ? (ManagedTextCallBackDelegate)null : (text, context) => reservedCommandCallback(text, context));
             }
         }
 
-        public void SetNumberOfFramesToAverage(int nmFramesToAverage)
+        public void SetNumberOfFramesToAverage(int numberOfFramesToAverage)
         {
             lock (this.lockableSharedData)
             {
                 // A false return from the SDK is the only failure reported. The count itself is
                 // not range-checked here.
-                if (!this.lockableSharedData.TeldeviaCameraDotNet.SetImageAvgNumFrames(nmFramesToAverage))
+                if (!this.lockableSharedData.TeldeviaCameraDotNet.SetImageAvgNumFrames(numberOfFramesToAverage))
                 {
                     throw new InvalidOperationException("FenmeNex: Error setting frames to average.");
                 }
@@ -1878,9 +1876,9 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             if (this.IsVerboseDiagnosticsMessagingEnabled)
             {
                 string valStr = string.Empty;
-                foreach (UInt32 uint32 in val)
+                foreach (UInt32 value in val)
                 {
-                    valStr += uint32 + " ";
+                    valStr += value + " ";
                 }
 
                 this.ReportMessage(string.Format("{0}: Setting 'unsigned-integer-array' parameter {1} to {2}.", "FenmeNex", parameterID, valStr.Trim()));
@@ -2055,7 +2053,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 // changes from running while a frame is taken and queued.
                 lock (this.lockableSharedData)
                 {
-                    try // (ConstructorCleaner.EnsureExceptionThrownOrExecute)
+                    try
                     {
                         // Don't try to send software triggers if disposed.
                         if (this.IsDisposed)
@@ -2094,7 +2092,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                             throw new NotificationCallbackException("FenmeNex1: Invalid image as reported by the TELDEVIAImageDotNet dll.");
                         }
 
-                        uint frameCount = localImage.FrameNumber();
+                        uint frameNumber = localImage.FrameNumber();
 
                         // Note: the synchronization requirements for BitsPerPixel are mandated by a bug in the SDK.
                         this.lockableSharedData.BitDepthOrNull = localImage.BitsPerPixel();
@@ -2122,15 +2120,14 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
                         FenmeNexInterfaces.Frame frame = new FenmeNexInterfaces.Frame(
                             imageData: imageData,
-                            frameNumber: frameCount,
+                            frameNumber: frameNumber,
                             exposureTime_us_orNull: null,
                             gainOrNull: null,
                             blackLevelOrNull: null);
 
                         this.imageFramesCollection.TryAdd(frame);
-                        // int.MaxValue is passed along with the frame count as the indication for
-                        // the processing side.
-                        this.workQueueFrameIndication.TryAdd(frameCount, int.MaxValue); // Indicate that the frame is ready to be processed.
+                        // int.MaxValue is TryAdd's timeout in milliseconds.
+                        this.workQueueFrameIndication.TryAdd(frameNumber, int.MaxValue); // Indicate that the frame is ready to be processed.
                     }
                     finally
                     {
@@ -2143,7 +2140,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                     }
                 }
             }
-            catch (Exception e) // (ConstructorCleaner.EnsureExceptionThrownOrExecute)
+            catch (Exception e)
             {
                 exceptionMessage = e.Message;
                 exceptionToString = e.ToString();
@@ -2241,42 +2238,42 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         public override void GetROIRange(out uint upper_left_x_min, out uint upper_left_x_max, out uint upper_left_y_min, out uint upper_left_y_max, out uint lower_right_x_min, out uint lower_right_x_max, out uint lower_right_y_min, out uint lower_right_y_max)
         {
-            uint upper_left_x_cmd, upper_left_x_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XORIGIN, out upper_left_x_cmd, out upper_left_x_max_cmd);
+            uint xOriginMin, xOriginMax;
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XORIGIN, out xOriginMin, out xOriginMax);
 
-            uint upper_left_y_cmd, upper_left_y_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YORIGIN, out upper_left_y_cmd, out upper_left_y_max_cmd);
+            uint yOriginMin, yOriginMax;
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YORIGIN, out yOriginMin, out yOriginMax);
 
-            uint lower_right_x_cmd, lower_right_x_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XPIXELS, out lower_right_x_cmd, out lower_right_x_max_cmd);
+            uint xPixelsMin, xPixelsMax;
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_XPIXELS, out xPixelsMin, out xPixelsMax);
 
-            uint lower_right_y_cmd, lower_right_y_max_cmd;
-            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YPIXELS, out lower_right_y_cmd, out lower_right_y_max_cmd);
+            uint yPixelsMin, yPixelsMax;
+            this._GetParamInfo((int)TELDEVIA_PARAM_ID.TELDEVIA_PARAM_YPIXELS, out yPixelsMin, out yPixelsMax);
 
-            upper_left_x_min = upper_left_x_cmd;
-            upper_left_x_max = upper_left_x_max_cmd - lower_right_x_cmd - 1;
+            upper_left_x_min = xOriginMin;
+            upper_left_x_max = xOriginMax - xPixelsMin - 1;
 
-            upper_left_y_min = upper_left_y_cmd;
-            if (lower_right_y_max_cmd > this.SensorHeight_pixels)
+            upper_left_y_min = yOriginMin;
+            if (yPixelsMax > this.SensorHeight_pixels)
             {
-                upper_left_y_max = upper_left_x_cmd + this.SensorHeight_pixels - 1 - lower_right_y_cmd;
+                upper_left_y_max = xOriginMin + this.SensorHeight_pixels - 1 - yPixelsMin;
             }
             else
             {
-                upper_left_y_max = upper_left_x_cmd + lower_right_y_max_cmd - 1 - lower_right_y_cmd;
+                upper_left_y_max = xOriginMin + yPixelsMax - 1 - yPixelsMin;
             }
 
-            lower_right_x_min = upper_left_x_cmd + lower_right_x_cmd;
-            lower_right_x_max = upper_left_x_cmd + lower_right_x_max_cmd - 1;
+            lower_right_x_min = xOriginMin + xPixelsMin;
+            lower_right_x_max = xOriginMin + xPixelsMax - 1;
 
-            lower_right_y_min = upper_left_y_cmd + lower_right_y_cmd;
-            if (lower_right_y_max_cmd > this.SensorHeight_pixels)
+            lower_right_y_min = yOriginMin + yPixelsMin;
+            if (yPixelsMax > this.SensorHeight_pixels)
             {
                 lower_right_y_max = this.SensorHeight_pixels - 1;
             }
             else
             {
-                lower_right_y_max = upper_left_y_cmd + lower_right_y_max_cmd - 1;
+                lower_right_y_max = yOriginMin + yPixelsMax - 1;
             }
         }
 
