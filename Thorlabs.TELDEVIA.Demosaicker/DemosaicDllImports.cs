@@ -44,7 +44,7 @@ namespace Thorlabs.TELDEVIA.Demosaicker
         /// <param name="yOrigin">The image top offset in pixels relative to the full sensor array.</param>
         /// <param name="colorPhase">The color phase.</param>
         /// <param name="output_color_format">Format of the color filter array.</param>
-        /// <param name="color_filter_type">Type of the color filter (RGV vs CYGM)</param>
+        /// <param name="color_filter_type">Type of the color filter (RGB vs CYGM)</param>
         /// <param name="bitDepth">The bit depth of the image (from the camera); for example, an unpacked
         /// mono12 image is transferred in 16 bits, so the bit depth would be 12, while a packed mono12 image
         /// is transferred in 12 bits, so the bit depth would also be 12.</param>

@@ -36,7 +36,7 @@ namespace Thorlabs.TELDEVIA.Demosaicker
         }
 
         /// <summary>
-        /// Releases unmanaged and, optionally, managed resources.
+        /// Terminates the native demosaic module and releases the base resources.
         /// </summary>
         public override void Dispose()
         {
@@ -89,12 +89,11 @@ namespace Thorlabs.TELDEVIA.Demosaicker
             Verify.IsNotNull(singleChannelMosaicPatternInputData, "singleChannelMosaicPatternInputData");
             Verify.IsNotNull(outputBuffer, "outputBuffer");
 
-            int outputColorFormat = (int)output_color_format;
             // The enums are passed as their integer values, so their numbering must match what the
             // native module expects. The buffer sizes are not checked here; the native call relies
             // on the input and output arrays being large enough for the given width, height and
             // output format.
-            int tlResult = DemosaicDllImports.tl_demosaic_transform_16_to_48(width, height, xOrigin, yOrigin, (int)colorFilterArrayPhase, outputColorFormat, (int)colorSensorType, bitDepth, singleChannelMosaicPatternInputData, outputBuffer);
+            int tlResult = DemosaicDllImports.tl_demosaic_transform_16_to_48(width, height, xOrigin, yOrigin, (int)colorFilterArrayPhase, (int)output_color_format, (int)colorSensorType, bitDepth, singleChannelMosaicPatternInputData, outputBuffer);
             // Any nonzero result is treated as failure and reported with its code.
             if (tlResult != 0)
             {

@@ -1893,20 +1893,20 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             }
         }
 
-        public override void InternalCommand(string val)
+        public override void InternalCommand(string commands)
         {
             if (this.IsVerboseDiagnosticsMessagingEnabled)
             {
-                this.ReportMessage("FenmeNex: Sending reserved command '" + val + "'.");
+                this.ReportMessage("FenmeNex: Sending reserved command '" + commands + "'.");
             }
 
             lock (this.lockableSharedData)
             {
                 // Splits on the platform newline and skips blank lines. The first command that
                 // fails throws, and the commands before it have already been sent.
-                foreach (string command in val.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
+                foreach (string command in commands.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
                 {
-                    if (!string.IsNullOrWhiteSpace((command)))
+                    if (!string.IsNullOrWhiteSpace(command))
                     {
                         if (!this.lockableSharedData.TeldeviaCameraDotNet.SetTextCommand(command))
                         {

@@ -1916,11 +1916,11 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// separate command. It then passes all the responses together to the registered text
         /// callback.
         /// </summary>
-        public override unsafe void InternalCommand(string val)
+        public override unsafe void InternalCommand(string commands)
         {
             if (this.IsVerboseDiagnosticsMessagingEnabled)
             {
-                this.ReportMessage("FenmeNex2: Setting text command '" + val + "'.");
+                this.ReportMessage("FenmeNex2: Setting text command '" + commands + "'.");
             }
 
             var compositeResponse = new StringBuilder(4096);
@@ -1928,7 +1928,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
             {
                 // Each line is sent under the lock, so no other camera access can interleave with
                 // a multi-line command sequence.
-                foreach (var command in val.Split(new[] { Environment.NewLine }, StringSplitOptions.None))
+                foreach (var command in commands.Split(new[] { Environment.NewLine }, StringSplitOptions.None))
                 {
                     if (string.IsNullOrWhiteSpace(command))
                     {

@@ -308,7 +308,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         // Members inherited from IFenmeNexInternal
 
         public abstract void _SetReservedCommandCallBack(Action<string, int> reservedCommandCallback);
-        public abstract void InternalCommand(string val);
+        public abstract void InternalCommand(string commands);
         public abstract double GetBandwidth_bytesPerSecond();
         public abstract void UpdateParameters();
     }

@@ -474,7 +474,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         // IFenmeNexInternal
         public void _SetReservedCommandCallBack(System.Action<string, int> reservedCommandCallback) { lock ( lockableSharedData ) { ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex)._SetReservedCommandCallBack(reservedCommandCallback); } }
-        public void InternalCommand(string val) { lock (lockableSharedData) { ((IFenmeNexInternal)lockableSharedData.UnderlyingFenmeNex).InternalCommand( val ); } }
+        public void InternalCommand(string commands) { lock (lockableSharedData) { ((IFenmeNexInternal)lockableSharedData.UnderlyingFenmeNex).InternalCommand( commands ); } }
         public void ReleaseImageData(IImageData imageData) { lock (lockableSharedData) { ( ( IFenmeNexInternal )lockableSharedData.UnderlyingFenmeNex).ReleaseImageData(imageData); } }
 
         /// <summary>

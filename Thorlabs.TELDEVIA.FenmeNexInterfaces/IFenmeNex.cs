@@ -148,7 +148,7 @@ namespace Thorlabs.TELDEVIA.FenmeNexInterfaces
         bool GetIsTapsSupported(Taps taps);
         double GetMeasuredFrameRate();
         /// <summary>
-        /// Takes an int gain index although Gain is uint; cast within GainRange.
+        /// Takes the gain index as an int although Gain is a uint; pass a value within GainRange.
         /// </summary>
         double ConvertGainToDecibels(int index);
 
@@ -200,7 +200,7 @@ namespace Thorlabs.TELDEVIA.FenmeNexInterfaces
         uint numberExposureAttempts { get; set; }
 
         void _SetReservedCommandCallBack(Action<string,int> reservedCommandCallback);
-        void InternalCommand(string val);
+        void InternalCommand(string commands);
         /// <summary>
         /// Returns a frame's image buffer to the driver once the application has finished with it.
         /// </summary>

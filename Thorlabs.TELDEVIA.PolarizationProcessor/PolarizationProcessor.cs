@@ -13,7 +13,7 @@ namespace Thorlabs.TELDEVIA.PolarizationProcessor
         /// Guards the native handle during Dispose so destruction and the reset to null happen as
         /// one step.
         /// </summary>
-        private readonly Object obj = new Object();
+        private readonly Object handleLock = new Object();
         /// <summary>
         /// Null until the first transform call; created lazily by GetHandle and released only in
         /// Dispose.
@@ -31,16 +31,16 @@ namespace Thorlabs.TELDEVIA.PolarizationProcessor
         /// </summary>
         public override unsafe void Dispose()
         {
-            using (var c = new Cleaner())
+            using (var cleaner = new Cleaner())
             {
-                lock (obj)
+                lock (handleLock)
                 {
                     if (null != handle)
                     {
                         // A non-zero code from destroy becomes an exception inside the Cleaner,
                         // and the handle is still set to null below, so a second Dispose never
                         // destroys it again.
-                        c.Clean(() =>
+                        cleaner.Clean(() =>
                                 {
                                     var err = PolarizationDllImports.tl_polarization_processor_destroy_polarization_processor(handle);
                                     if (err != 0)
@@ -51,7 +51,7 @@ namespace Thorlabs.TELDEVIA.PolarizationProcessor
                         handle = null;
                     }
                 }
-                c.Clean(base.Dispose);
+                cleaner.Clean(base.Dispose);
             }
         }
 

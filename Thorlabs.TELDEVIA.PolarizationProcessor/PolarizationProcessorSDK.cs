@@ -32,13 +32,13 @@ namespace Thorlabs.TELDEVIA.PolarizationProcessor
         /// </summary>
         public override void Dispose()
         {
-            using (var c = new Cleaner())
+            using (var cleaner = new Cleaner())
             {
-                c.Clean(base.Dispose);
+                cleaner.Clean(base.Dispose);
 
                 if (isInitialized)
                 {
-                    c.Clean(() =>
+                    cleaner.Clean(() =>
                             {
                                 var err = PolarizationDllImports.tl_polarization_processor_module_terminate();
                                 if (err != 0)
