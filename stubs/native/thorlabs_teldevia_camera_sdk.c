@@ -240,9 +240,9 @@ static void render(cam_t *c)
     for (int j = 0; j < h; j++) {
         for (int i = 0; i < w; i++) {
             double sum = 0, v;
-            for (int v_ = 0; v_ < c->biny; v_++)
-                for (int u = 0; u < c->binx; u++)
-                    sum += scene(c->m, c->roi[0] + i * c->binx + u, c->roi[1] + j * c->biny + v_);
+            for (int by = 0; by < c->biny; by++)
+                for (int bx = 0; bx < c->binx; bx++)
+                    sum += scene(c->m, c->roi[0] + i * c->binx + bx, c->roi[1] + j * c->biny + by);
             v = c->black_level + sum * scale + 0.5;
             c->buf[j * w + i] = (unsigned short)(v > max ? max : v);
         }

@@ -196,7 +196,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
             return isConnected && parameters.TryGetValue((int)id, out Param param) ? param : null;
         }
 
-        private uint U(P id) => (uint)parameters[(int)id].Value;
+        private uint UIntParameter(P id) => (uint)parameters[(int)id].Value;
 
         private bool TryGet(P id, out double value)
         {
@@ -241,7 +241,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
         {
             uint[] values = new uint[6];
             for (int i = 0; i < 6; i++)
-                values[i] = U(P.TELDEVIA_PARAM_ID_XORIGIN + i);
+                values[i] = UIntParameter(P.TELDEVIA_PARAM_ID_XORIGIN + i);
             return values;
         }
 
@@ -253,7 +253,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
                 if (values[i] < param.Min || values[i] > param.Max)
                     return false;
             }
-            if (values[0] + values[2] > U(P.TELDEVIA_PARAM_ID_HSIZE) || values[1] + values[3] > U(P.TELDEVIA_PARAM_ID_VSIZE)
+            if (values[0] + values[2] > UIntParameter(P.TELDEVIA_PARAM_ID_HSIZE) || values[1] + values[3] > UIntParameter(P.TELDEVIA_PARAM_ID_VSIZE)
                 || values[2] < values[4] || values[3] < values[5])
             {
                 return false;
@@ -349,14 +349,14 @@ namespace thorlabs_teldevia_camera_sdk1_cli
         /// </summary>
         public bool GetPrivateParameter_ulong(Enum id, ref ulong[] values)
         {
-            long k = (Convert.ToInt64(id) & 0xFFFFFFFFL) - 0x80000001L;
+            long privateIndex = (Convert.ToInt64(id) & 0xFFFFFFFFL) - 0x80000001L;
             lock (sync)
             {
-                if (k < 0 || k > 5 || !isConnected)
+                if (privateIndex < 0 || privateIndex > 5 || !isConnected)
                     return false;
                 if (values == null || values.Length < 1)
                     values = new ulong[1];
-                values[0] = (1UL << (int)(k % 3)) * (k < 3 ? 20UL : 40UL) * 1000000UL * U(P.TELDEVIA_PARAM_ID_BYTES_PER_PIXEL);
+                values[0] = (1UL << (int)(privateIndex % 3)) * (privateIndex < 3 ? 20UL : 40UL) * 1000000UL * UIntParameter(P.TELDEVIA_PARAM_ID_BYTES_PER_PIXEL);
                 return true;
             }
         }
@@ -397,7 +397,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
 
         public uint GetBitsPerPixel()
         {
-            lock (sync) { return U(P.TELDEVIA_PARAM_ID_BITS_PER_PIXEL); }
+            lock (sync) { return UIntParameter(P.TELDEVIA_PARAM_ID_BITS_PER_PIXEL); }
         }
 
         public bool IsColorCamera() => isColor;
@@ -491,7 +491,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
             uint frameCount;
             lock (sync)
             {
-                frameCount = U(P.TELDEVIA_PARAM_ID_FRAME_COUNT);
+                frameCount = UIntParameter(P.TELDEVIA_PARAM_ID_FRAME_COUNT);
             }
             return Begin(false, frameCount == 0 ? -1 : frameCount);
         }
@@ -505,7 +505,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
             {
                 if (!isTriggered)
                     return false;
-                framesToMake += Math.Max(1, U(P.TELDEVIA_PARAM_ID_FRAME_COUNT));
+                framesToMake += Math.Max(1, UIntParameter(P.TELDEVIA_PARAM_ID_FRAME_COUNT));
                 Monitor.PulseAll(sync);
                 return true;
             }
@@ -595,38 +595,38 @@ namespace thorlabs_teldevia_camera_sdk1_cli
 
         private double Readout_s()
         {
-            uint[] r = RoiAndBin();
-            double pixelsPerSecond = 20e6 * (1 + U(P.TELDEVIA_PARAM_ID_READOUT_SPEED_INDEX)) * (1 << (int)U(P.TELDEVIA_PARAM_ID_TAPS_INDEX));
-            return (r[2] / r[4]) * (r[3] / r[5]) / pixelsPerSecond;
+            uint[] roiAndBin = RoiAndBin();
+            double pixelsPerSecond = 20e6 * (1 + UIntParameter(P.TELDEVIA_PARAM_ID_READOUT_SPEED_INDEX)) * (1 << (int)UIntParameter(P.TELDEVIA_PARAM_ID_TAPS_INDEX));
+            return (roiAndBin[2] / roiAndBin[4]) * (roiAndBin[3] / roiAndBin[5]) / pixelsPerSecond;
         }
 
         /// <summary>Exposure plus readout, at least 2 ms.</summary>
-        private double FrameInterval_ms() => Math.Max(2, U(P.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US) / 1000.0 + Readout_s() * 1000);
+        private double FrameInterval_ms() => Math.Max(2, UIntParameter(P.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US) / 1000.0 + Readout_s() * 1000);
 
         /// <summary>Scene brightness in counts per ms at gain 0: a diagonal ramp, seen through the colour filters.</summary>
         private double Scene(uint x, uint y)
         {
-            double ramp = 20 + 80.0 * (x + y) / (U(P.TELDEVIA_PARAM_ID_HSIZE) + U(P.TELDEVIA_PARAM_ID_VSIZE));
+            double ramp = 20 + 80.0 * (x + y) / (UIntParameter(P.TELDEVIA_PARAM_ID_HSIZE) + UIntParameter(P.TELDEVIA_PARAM_ID_VSIZE));
             return isColor ? ramp * filterResponse[(y % 2) * 2 + x % 2] : ramp;
         }
 
         /// <summary>value = black + binned scene * exposure_ms * (1 + gain/100), clipped to the bit depth.</summary>
         private TeldeviaImageDotNet MakeImage()
         {
-            uint[] r = RoiAndBin();
-            uint width = r[2] / r[4], height = r[3] / r[5], bits = U(P.TELDEVIA_PARAM_ID_BITS_PER_PIXEL);
-            double factor = U(P.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US) / 1000.0 * (1 + U(P.TELDEVIA_PARAM_ID_GAIN) / 100.0);
-            double black = U(P.TELDEVIA_PARAM_ID_OPTICAL_BLACK_LEVEL), max = (1 << (int)bits) - 1;
+            uint[] roiAndBin = RoiAndBin();
+            uint width = roiAndBin[2] / roiAndBin[4], height = roiAndBin[3] / roiAndBin[5], bits = UIntParameter(P.TELDEVIA_PARAM_ID_BITS_PER_PIXEL);
+            double factor = UIntParameter(P.TELDEVIA_PARAM_ID_EXPOSURE_TIME_US) / 1000.0 * (1 + UIntParameter(P.TELDEVIA_PARAM_ID_GAIN) / 100.0);
+            double black = UIntParameter(P.TELDEVIA_PARAM_ID_OPTICAL_BLACK_LEVEL), max = (1 << (int)bits) - 1;
             ushort[] data = new ushort[width * height];
             for (uint y = 0; y < height; y++)
             {
                 for (uint x = 0; x < width; x++)
                 {
                     double signal = 0;
-                    for (uint by = 0; by < r[5]; by++)
+                    for (uint by = 0; by < roiAndBin[5]; by++)
                     {
-                        for (uint bx = 0; bx < r[4]; bx++)
-                            signal += Scene(r[0] + x * r[4] + bx, r[1] + y * r[5] + by);
+                        for (uint bx = 0; bx < roiAndBin[4]; bx++)
+                            signal += Scene(roiAndBin[0] + x * roiAndBin[4] + bx, roiAndBin[1] + y * roiAndBin[5] + by);
                     }
                     data[y * width + x] = (ushort)Math.Min(max, Math.Round(black + signal * factor));
                 }
@@ -637,7 +637,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
         /// <summary>Queues the image; when all NUM_IMAGE_BUFFERS are taken the oldest is dropped.</summary>
         private void Deliver(TeldeviaImageDotNet image)
         {
-            while (pending.Count >= U(P.TELDEVIA_PARAM_ID_NUM_IMAGE_BUFFERS))
+            while (pending.Count >= UIntParameter(P.TELDEVIA_PARAM_ID_NUM_IMAGE_BUFFERS))
             {
                 pending.Dequeue().Free();
                 droppedFrames++;
@@ -649,7 +649,7 @@ namespace thorlabs_teldevia_camera_sdk1_cli
             previousFrame_ms = lastFrame_ms;
             lastFrame_ms = now;
             framesDelivered++;
-            lastFrameBytes = image.SizeInBytes(U(P.TELDEVIA_PARAM_ID_BYTES_PER_PIXEL));
+            lastFrameBytes = image.SizeInBytes(UIntParameter(P.TELDEVIA_PARAM_ID_BYTES_PER_PIXEL));
             bytesDelivered += lastFrameBytes;
         }
 
