@@ -1640,7 +1640,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
 
         /// <summary>
         /// Arm records the operation mode, image size and bit depth under the lock before arming.
-        /// The worker-thread callback and IssueSoftwareTrigger read these snapshots instead of
+        /// The SDK-thread callback and IssueSoftwareTrigger read these snapshots instead of
         /// querying the driver per frame.
         /// </summary>
         public override unsafe void Arm()
@@ -1661,7 +1661,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
                 // The delegate is kept in a field so it stays reachable for the garbage collector
                 // while native code holds it as a function pointer. Without it the callback could
                 // be collected while the camera is armed.
-                this.frameAvailableCallback = this.NotificationCallBack_invokedOnWorkerThread;
+                this.frameAvailableCallback = this.NotificationCallBack_invokedOnSDKThread;
 
                 int ret = FenmeNexDLLImports.tl_camera_set_frame_available_callback(
                     this.lockableSharedData.SDK2Camera,
@@ -2062,7 +2062,7 @@ namespace Thorlabs.TELDEVIA.FenmeNex
         /// are those captured in Arm, so a frame arriving after Disarm has cleared them is dropped
         /// rather than sized from stale or live settings.
         /// </summary>
-        private unsafe void NotificationCallBack_invokedOnWorkerThread(
+        private unsafe void NotificationCallBack_invokedOnSDKThread(
             void* sender,
             ushort* imageBuffer,
             uint frame_count,
